@@ -20,7 +20,6 @@ using LongHaulOverhaul.GeneralManagers;
 using LongHaulOverhaul.Config;
 using LongHaulOverhaul.Utility;
 using LongHaulOverhaul.GeneralMonitors;
-using LongHaulOverhaul.Modules;
 using LongHaulOverhaul.Services;
 using LongHaulOverhaul.VehicleScripts;
 using LongHaulOverhaul.GripPickup;

@@ -72,12 +72,12 @@ namespace LongHaulOverhaul.Utility
         public static float CurrentWheelTorque { get; set; }
         public static float ActualWheelTorque { get; set; }
         /// <summary>
-        /// Keyed by gear number, and each entry is a pair of ratio and rate. The dictionary is
-        /// created once when the class loads; Reset clears this same object, so any code holding
-        /// the reference sees it empty. The public setter allows replacing it, and if it is set to
+        /// Keyed by gear number, and each entry is the estimated engine rpm and wheel torque in that
+        /// gear. The dictionary is created once when the class loads; Reset clears this same object,
+        /// so any code holding the reference sees it empty. The public setter allows replacing it, and if it is set to
         /// null, Reset throws when it calls Clear.
         /// </summary>
-        public static Dictionary<int, (float ratio, float rate)> GearEstimates { get; set; } = new Dictionary<int, (float, float)>();
+        public static Dictionary<int, (float Rpm, float Torque)> GearEstimates { get; set; } = new Dictionary<int, (float, float)>();
         public static float TargetRpm { get; set; }
         public static float Tolerance { get; set; }
         /// <summary>

@@ -69,7 +69,7 @@ namespace LongHaulOverhaul.VehicleScripts
             // Each entry maps a vehicle ID to a collection of trailer instance IDs, and the first
             // vehicle listing this trailer wins. The lookup runs only here, so the list must
             // already be filled when Awake runs.
-            foreach (var mapping in LongHaulOverhaul.Utility.TrailerListDataStore.OrderedTrailerList)
+            foreach (var mapping in global::LongHaulOverhaul.Utility.TrailerListDataStore.OrderedTrailerList)
             {
                 if (mapping.Value.Item2.Contains(myTrailerId))
                 {

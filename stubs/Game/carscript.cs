@@ -1,0 +1,226 @@
+/*
+ * Plain stand-in for the game's carscript class, written from the mod's calls (src/ reads and
+ * writes these fields, patches AutoShift, SetWheel and Update, and reaches the private fields
+ * below by name through Harmony's AccessTools). No vehicle physics: Update copies the pedal
+ * inputs to the outputs, runs AutoShift when the gearbox is automatic and hands the engine's
+ * torque and the brakes to the driven wheels through SetWheel.
+ */
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class carscript : MonoBehaviour
+{
+    /// <summary>
+    /// One gear of the gearbox; index i of gears is physical gear i - 1.
+    /// </summary>
+    [System.Serializable]
+    public class gearc
+    {
+        public float ratio;
+    }
+
+    public enginescript Engine;
+    public Rigidbody RB;
+    public List<WheelCollider> WHDriven = new List<WheelCollider>();
+    public List<WheelCollider> WHBrakeOnly = new List<WheelCollider>();
+    public kerekagyenum kerekagyType;
+
+    // Pedal inputs, as the player or the host sets them.
+    public float ithrottle;
+    public float ibrake;
+    public float iclutch;
+    public float ihandbrake;
+    private bool iignition;
+    private bool iignitionDown;
+
+    // Outputs the car drives with this frame.
+    public float throttle;
+    public float brake;
+    public float clutch;
+    public float handbrake;
+    public float steer;
+    public float speed;
+
+    public int gear;
+    public int lastgear;
+    public float selectedgr;
+    public float autoShiftMaxRpm = 2200f;
+    public float autoShiftMinRpm = 1100f;
+    public float differentialRatio = 4f;
+    public bool hasReverse = true;
+    public bool dontIgniteWithThorttleInAutomatic;
+
+    public bool driving;
+    public bool driving2;
+    public bool isPlayerDriving;
+    public bool ignition;
+    public bool starting;
+    public bool localIgnition;
+
+    // Reverse, neutral, then five forward gears.
+    private gearc[] gears =
+    {
+        new gearc { ratio = -4.5f },
+        new gearc { ratio = 0f },
+        new gearc { ratio = 5f },
+        new gearc { ratio = 3.2f },
+        new gearc { ratio = 2.1f },
+        new gearc { ratio = 1.4f },
+        new gearc { ratio = 1f },
+    };
+    private bool autoShift = true;
+    private float currentTorque;
+    private float maxTorque;
+    private float autoMovingDirection;
+    private bool pressedForward;
+    private bool goForward;
+    private bool goBackward;
+    private float avgRpm;
+    private float transMissionLerp;
+    private float bikeGas;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        if (RB == null)
+        {
+            RB = GetComponent<Rigidbody>();
+        }
+        speed = RB != null ? Vector3.Dot(RB.velocity, transform.forward) * 3.6f : 0f;
+
+        throttle = ithrottle;
+        brake = ibrake;
+        clutch = iclutch;
+        handbrake = ihandbrake;
+        pressedForward = ithrottle > 0f;
+        goForward = speed > 0.5f;
+        goBackward = speed < -0.5f;
+        autoMovingDirection = goForward ? 1f : (goBackward ? -1f : 0f);
+
+        if (iignition)
+        {
+            ignition = true;
+            if (Engine != null && !Engine.running && Engine.canRun)
+            {
+                Engine.running = true;
+            }
+            iignition = false;
+        }
+        iignitionDown = false;
+
+        if (IsAutoShift())
+        {
+            AutoShift();
+        }
+
+        if (Engine != null)
+        {
+            Engine.gas = throttle;
+            Engine.clutch = clutch;
+        }
+
+        currentTorque = 0f;
+        avgRpm = 0f;
+        foreach (WheelCollider W in WHDriven)
+        {
+            if (W != null)
+            {
+                SetWheel(W);
+                currentTorque += W.motorTorque;
+                avgRpm += W.rpm;
+            }
+        }
+        if (WHDriven.Count > 0)
+        {
+            avgRpm /= WHDriven.Count;
+        }
+        maxTorque = Mathf.Max(maxTorque, currentTorque);
+
+        foreach (WheelCollider W in WHBrakeOnly)
+        {
+            if (W != null)
+            {
+                W.brakeTorque = brake * 3000f + handbrake * 5000f;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The game's gearbox step: into first on throttle, then up and down between
+    /// autoShiftMinRpm and autoShiftMaxRpm.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AutoShift()
+    {
+        int topGear = gears.Length - 2;
+        if (throttle > 0f && gear < 1)
+        {
+            ShiftTo(1, false, false);
+        }
+        else if (Engine != null && gear >= 1)
+        {
+            if (Engine.rpm > autoShiftMaxRpm && gear < topGear)
+            {
+                ShiftTo(gear + 1, false, false);
+            }
+            else if (Engine.rpm < autoShiftMinRpm && gear > 1)
+            {
+                ShiftTo(gear - 1, false, false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Gives one driven wheel its share of the engine torque through the current gear, and the
+    /// brakes.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetWheel(WheelCollider W)
+    {
+        float ratio = GearRatio(gear);
+        float torque = 0f;
+        if (Engine != null && Engine.running && WHDriven.Count > 0)
+        {
+            torque = Engine.actualOutput * ratio * differentialRatio * (1f - clutch) / WHDriven.Count;
+        }
+        transMissionLerp = 1f - clutch;
+        W.motorTorque = torque;
+        W.brakeTorque = brake * 3000f + handbrake * 5000f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShiftTo(int g, bool playSound, bool immediate)
+    {
+        int clamped = Mathf.Clamp(g, -1, gears.Length - 2);
+        if (clamped != gear)
+        {
+            lastgear = gear;
+        }
+        gear = clamped;
+        selectedgr = GearRatio(gear);
+    }
+
+    public bool IsAutoShift()
+    {
+        return autoShift;
+    }
+
+    public bool Electronics()
+    {
+        return ignition;
+    }
+
+    /// <summary>
+    /// The game resizes its wheel locks to the wheels here; the stand-in has none.
+    /// </summary>
+    public void UpdWheelLockSize()
+    {
+    }
+
+    private float GearRatio(int g)
+    {
+        int index = g + 1;
+        return index >= 0 && index < gears.Length ? gears[index].ratio : 0f;
+    }
+}
