@@ -35,6 +35,19 @@ namespace LongHaulOverhaul.Tests
             return mod;
         }
 
+        /// <summary>Starts the menu, makes the item database (DbLoad), loads the world (OnLoad) and runs a few frames.</summary>
+        public static GameHost.World StartGame(Action<string> beforeStart = null)
+        {
+            StartMenu(beforeStart);
+            GameHost.CreateDatabase();
+            ModLoader.DatabaseLoaded();
+            EngineHost.Run(2);
+            GameHost.World world = GameHost.LoadWorld();
+            ModLoader.GameLoad();
+            EngineHost.Run(3);
+            return world;
+        }
+
         public static string ConfigFile(Mod mod) => Path.Combine(ModLoader.GetModConfigFolder(mod), "Settings.cfg");
     }
 }

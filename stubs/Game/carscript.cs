@@ -193,12 +193,19 @@ public class carscript : MonoBehaviour
     public void ShiftTo(int g, bool playSound, bool immediate)
     {
         int clamped = Mathf.Clamp(g, -1, gears.Length - 2);
+        float oldRatio = GearRatio(gear);
+        float newRatio = GearRatio(clamped);
         if (clamped != gear)
         {
             lastgear = gear;
+            // With both gears forward, the engine speed follows the ratio at the same road speed.
+            if (Engine != null && oldRatio > 0f && newRatio > 0f)
+            {
+                Engine.rpm *= newRatio / oldRatio;
+            }
         }
         gear = clamped;
-        selectedgr = GearRatio(gear);
+        selectedgr = newRatio;
     }
 
     public bool IsAutoShift()

@@ -28,7 +28,7 @@ public class fpscontroller : MonoBehaviour
         {
             M = mainscript.M;
         }
-        input.lmb = Input.GetKey(KeyCode.Mouse0);
+        input.lmb = Input.GetMouseButton(0);
     }
 
     /// <summary>

@@ -2,7 +2,7 @@
  * Plain stand-in for the game's mainscript class, written from the mod's calls: the static M, the
  * player, a few tuning values, the wheel hub table, the nested fluid types (the mod patches
  * fluidcontainer.pour), and PauseRBs/UnPauseRBs, which make the world's Rigidbodies kinematic and
- * give them back their own state.
+ * give them back their own state. Awake also brings up the game's settings (settingsscript.s).
  */
 using System;
 using System.Collections.Generic;
@@ -163,9 +163,17 @@ public class mainscript : MonoBehaviour
 
     private readonly List<Rigidbody> pausedRBs = new List<Rigidbody>();
 
+    /// <summary>
+    /// The game's settings are always loaded alongside the main script; the mod reads
+    /// settingsscript.s.S without a null check.
+    /// </summary>
     private void Awake()
     {
         M = this;
+        if (settingsscript.s == null)
+        {
+            gameObject.AddComponent<settingsscript>();
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,7 +1,9 @@
 /*
  * Plain stand-in for the game's wheelscript class, written from the mod's calls: the tyre slot
  * (gumi), the data store, the mass script and the rim radius. Start, which the mod replaces,
- * refreshes radius, s1, s2 and mass in data once a second.
+ * refreshes radius, s1, s2 and mass in data once a second. A wheel always has its tyre slot and
+ * mass script (the mod's Refresh reads both without a null check), so Awake adds them when the
+ * host has not.
  */
 using System.Collections;
 using System.Runtime.CompilerServices;
@@ -13,6 +15,26 @@ public class wheelscript : MonoBehaviour
     public datascript data = new datascript();
     public massScript mass;
     public float felniRadius = 0.4f;
+
+    private void Awake()
+    {
+        if (gumi == null)
+        {
+            gumi = GetComponent<partslotscript>();
+            if (gumi == null)
+            {
+                gumi = gameObject.AddComponent<partslotscript>();
+            }
+        }
+        if (mass == null)
+        {
+            mass = GetComponent<massScript>();
+            if (mass == null)
+            {
+                mass = gameObject.AddComponent<massScript>();
+            }
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
