@@ -91,7 +91,7 @@ namespace LongHaulOverhaul.Config
                 Directory.CreateDirectory(configFolder);
                 configFilePath = Path.Combine(configFolder, "Settings.cfg");
                 LoadFromConfigFile();
-                // The load does not rewrite the file, so the mismatch stays until something saves.
+                // Saves keep the loaded version, so the mismatch stays until the popup is answered.
                 if (settings.ConfigVersion != ConfigSettings.CurrentConfigVersion)
                 {
                     showVersionMismatchPopup = true;
@@ -168,8 +168,9 @@ namespace LongHaulOverhaul.Config
         }
 
         /// <summary>
-        /// ConfigVersion is always written first and stamped with the current version, so any save
-        /// updates the file's version. Only fields that carry ConfigSettingAttribute are written,
+        /// ConfigVersion is always written first. Settings with no version yet are stamped with the
+        /// current one, while a loaded older version is kept until the version popup is answered.
+        /// Only fields that carry ConfigSettingAttribute are written,
         /// and types other than KeyCode, float, bool and string are logged and skipped. For
         /// example, a float 1.234 is written as "1.23", true as "true", and a KeyCode as its enum
         /// name.
@@ -179,7 +180,7 @@ namespace LongHaulOverhaul.Config
             try
             {
                 var sb = new StringBuilder();
-                settings.ConfigVersion = ConfigSettings.CurrentConfigVersion;
+                settings.ConfigVersion = settings.ConfigVersion ?? ConfigSettings.CurrentConfigVersion;
                 sb.AppendLine($"ConfigVersion={settings.ConfigVersion}");
                 var fields = typeof(ConfigSettings).GetFields(BindingFlags.Public | BindingFlags.Instance);
                 foreach (var field in fields)

@@ -1,6 +1,6 @@
 /*
  * Stops the ground particle effects handled by talajnezo's FixedUpdate when GroundNoisesLevel is
- * Disabled or Overhauled. For Vanilla, for any other value and when settings are missing, the
+ * Disabled or Overhauled (WIP). For Vanilla, for any other value and when settings are missing, the
  * original FixedUpdate keeps running. In the suppressing modes the prefix clears and stops the
  * main, grass-trail and grass particle systems, turns their emission off and skips the original
  * method.
@@ -36,7 +36,7 @@ namespace LongHaulOverhaul.Patches
 
             // Mode names are compared with case-sensitive string equality, so a value such as
             // disabled falls through to the unknown-mode warning.
-            if (mode == "Disabled" || mode == "Overhauled")
+            if (mode == "Disabled" || mode == "Overhauled (WIP)")
             {
                 if (__instance.ps != null)
                 {

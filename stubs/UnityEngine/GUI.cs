@@ -283,6 +283,7 @@ namespace UnityEngine
         private static List<string> building = new List<string>();
         private static readonly List<string> lineItems = new List<string>();
         private static int horizontalDepth;
+        private static readonly Stack<int> columnSaved = new Stack<int>();
         private static readonly List<Event> pendingEvents = new List<Event>();
         private static readonly Dictionary<string, string> typed = new Dictionary<string, string>();
         private static string nextControlName;
@@ -308,6 +309,7 @@ namespace UnityEngine
             nextControlName = null;
             FocusedName = null;
             horizontalDepth = 0;
+            columnSaved.Clear();
             Event.current = null;
         }
 
@@ -349,6 +351,7 @@ namespace UnityEngine
             building = new List<string>();
             lineItems.Clear();
             horizontalDepth = 0;
+            columnSaved.Clear();
             color = Color.white;
             matrix = Matrix4x4.identity;
             Engine.Broadcast("OnGUI");
@@ -383,6 +386,20 @@ namespace UnityEngine
             {
                 FlushLine();
             }
+        }
+
+        /// <summary>A vertical group puts its items on lines of their own, also inside a horizontal one.</summary>
+        internal static void BeginColumn()
+        {
+            FlushLine();
+            columnSaved.Push(horizontalDepth);
+            horizontalDepth = 0;
+        }
+
+        internal static void EndColumn()
+        {
+            FlushLine();
+            horizontalDepth = columnSaved.Count > 0 ? columnSaved.Pop() : 0;
         }
 
         private static void FlushLine()
@@ -512,19 +529,16 @@ namespace UnityEngine
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GUI.BeginLine();
         public static void EndHorizontal() => GUI.EndLine();
 
-        public static void BeginVertical(params GUILayoutOption[] options)
+        public static void BeginVertical(params GUILayoutOption[] options) => GUI.BeginColumn();
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GUI.BeginColumn();
+
+        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options)
         {
+            GUI.BeginColumn();
+            GUI.Show(text);
         }
 
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options)
-        {
-        }
-
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
-
-        public static void EndVertical()
-        {
-        }
+        public static void EndVertical() => GUI.EndColumn();
 
         public static void BeginArea(Rect screenRect)
         {
