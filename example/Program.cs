@@ -27,10 +27,20 @@ public static class Program
         ModLoader.MenuLoad();
         ModLoader.OpenSettings(mod);
         EngineHost.Run(3);
-        EngineHost.Click("Trailer Brakes");
+        EngineHost.Click("▶ TrailerBrakes");
+        EngineHost.Run(1);
+        EngineHost.Type("InputBox_BrakeForce", "450");
+        EngineHost.PressKey(KeyCode.Return);
         EngineHost.Run(2);
         Section("Settings screen");
         Console.WriteLine(EngineHost.ScreenText);
+        Console.WriteLine($"Settings.cfg: {File.ReadLines(Path.Combine(ModLoader.GetModConfigFolder(mod), "Settings.cfg")).First(l => l.StartsWith("BrakeForce="))}");
+        // The HUD is off by default: the user turns it on with two of its panels in its group.
+        foreach (string label in new[] { "▶ HUD (May lower FPS)", "Enable HUD: OFF", "Show Auto-Shift Engine Data: OFF", "Show Auto-Shift Gear Data: OFF" })
+        {
+            EngineHost.Click(label);
+            EngineHost.Run(1);
+        }
         ModLoader.CloseSettings();
 
         // The item database, then a saved game with a truck and two trailers.
@@ -58,12 +68,13 @@ public static class Program
         PrintScripts(world.Trailer2);
 
         world.Truck.ithrottle = 1f;
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < 7; i++)
         {
             world.Truck.RB.velocity += world.Truck.transform.forward * 3f;
             EngineHost.RunSeconds(1f);
             Console.WriteLine($"speed {world.Truck.speed:0.0} km/h, gear {world.Truck.gear}, engine {world.Truck.Engine.rpm:0} rpm");
         }
+        Console.WriteLine($"driven wheel grip x{world.Truck.WHDriven[0].forwardFriction.stiffness:0.00} (traction control), pallet frozen {world.Pallet.GetComponent<Rigidbody>().isKinematic}");
         Section("HUD while driving");
         Console.WriteLine(EngineHost.ScreenText);
 
@@ -77,10 +88,13 @@ public static class Program
         PrintBrakes(world);
 
         Section("Pause and resume");
+        // The game's pause also pauses the Rigidbodies; the mod's RB pause fix skips that.
         Time.timeScale = 0f;
+        world.Main.PauseRBs();
         EngineHost.Run(10);
         Console.WriteLine($"paused: truck kinematic {world.Truck.RB.isKinematic}");
         Time.timeScale = 1f;
+        world.Main.UnPauseRBs();
         EngineHost.Run(10);
         Console.WriteLine($"resumed: truck kinematic {world.Truck.RB.isKinematic}, velocity {world.Truck.RB.velocity}");
 
@@ -89,6 +103,7 @@ public static class Program
         Section("Scripts after leaving the truck");
         PrintScripts(world.Truck.gameObject);
         PrintScripts(world.Trailer1);
+        Console.WriteLine($"pallet frozen {world.Pallet.GetComponent<Rigidbody>().isKinematic}");
 
         EngineHost.Quit();
         EngineHost.Run(1);

@@ -29,6 +29,19 @@ namespace LongHaulOverhaul.Tests
                 Array.IndexOf(Fresh, name.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(folder, name.Name + ".dll")) : null;
         }
 
+        /// <summary>
+        /// Harmony's field and method helpers resolve the types they emit by assembly name and keep
+        /// what they found; each sandbox's copies have the same names, so that memory is dropped.
+        /// </summary>
+        private static void ForgetResolvedAssemblies()
+        {
+            Type helper = Type.GetType("MonoMod.Utils.ReflectionHelper, 0Harmony");
+            foreach (string cache in new[] { "AssemblyCache", "AssembliesCache", "ResolveReflectionCache" })
+            {
+                (helper?.GetField(cache, BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as System.Collections.IDictionary)?.Clear();
+            }
+        }
+
         /// <summary>Runs the body (a lambda that captures nothing) in its own load of the assemblies.</summary>
         public static void Run(Action body)
         {
@@ -38,6 +51,7 @@ namespace LongHaulOverhaul.Tests
             Assembly tests = context.LoadFromAssemblyName(typeof(Sandbox).Assembly.GetName());
             MethodBase copy = tests.ManifestModule.ResolveMethod(method.MetadataToken);
             object target = copy.IsStatic ? null : Activator.CreateInstance(copy.DeclaringType, true);
+            ForgetResolvedAssemblies();
             try
             {
                 copy.Invoke(target, null);

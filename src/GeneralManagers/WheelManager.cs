@@ -662,8 +662,9 @@ namespace LongHaulOverhaul.GeneralManagers
                     }
 
                     // Only wheels whose graphics are not culled count. Example: wheels at 120 rpm
-                    // and 100 rpm plus a culled wheel give (120 + 100) / 2 = 110 rpm.
-                    if (!wheel.wheelGraphics.GetComponent<WheelGraphicsPatch.WheelData>().isGraphicsCulled)
+                    // and 100 rpm plus a culled wheel give (120 + 100) / 2 = 110 rpm. A wheel with no
+                    // WheelData yet (added on demand by the patch or culling) counts as not culled.
+                    if (wheel.wheelGraphics.GetComponent<WheelGraphicsPatch.WheelData>()?.isGraphicsCulled != true)
                     {
                         cumulativeRPM += wheel.wheelCollider.rpm;
                         includedCount++;
@@ -718,7 +719,7 @@ namespace LongHaulOverhaul.GeneralManagers
                     // Read once per wheel, this flag gates both the anchor update and the spin; a
                     // culled wheel keeps its last anchor and whatever velocity its body already
                     // has.
-                    bool isCulled = wheel.wheelGraphics.GetComponent<WheelGraphicsPatch.WheelData>().isGraphicsCulled;
+                    bool isCulled = wheel.wheelGraphics.GetComponent<WheelGraphicsPatch.WheelData>()?.isGraphicsCulled == true;
 
                     if (!isCulled)
                     {

@@ -26,6 +26,7 @@ namespace LongHaulOverhaul.VehicleScripts
         private class OptimizationState
         {
             public bool WasRigidbodyKinematic;
+            public bool RigidbodyChanged;
             public List<bool> ColliderStates;
             public List<bool> ScriptStates;
         }
@@ -413,6 +414,7 @@ namespace LongHaulOverhaul.VehicleScripts
                     // The original flag is saved before being overwritten so RestoreObject can put
                     // it back.
                     state.WasRigidbodyKinematic = rb.isKinematic;
+                    state.RigidbodyChanged = true;
                     rb.isKinematic = true;
                     if (ConfigManager.Settings.EnableVerboseLogging)
                     {
@@ -468,7 +470,7 @@ namespace LongHaulOverhaul.VehicleScripts
                 }
             }
 
-            if (state.WasRigidbodyKinematic || state.ColliderStates != null || state.ScriptStates != null)
+            if (state.RigidbodyChanged || state.ColliderStates != null || state.ScriptStates != null)
             {
                 objectStates[obj] = state;
             }
@@ -482,10 +484,10 @@ namespace LongHaulOverhaul.VehicleScripts
             if (obj == null) return;
 
             // Restore Rigidbody
-            if (ConfigManager.Settings.OptimizePalletOnTowCarRigidbodies)
+            if (state.RigidbodyChanged)
             {
-                // Each category is restored according to its switch as it stands now, not as it
-                // stood when Optimize ran.
+                // Each category is restored from what OptimizeObject saved for it, whatever its
+                // switch says now, so turning a switch off never leaves that part frozen.
                 Rigidbody rb = obj.GetComponent<Rigidbody>();
                 if (rb != null)
                 {
@@ -498,7 +500,7 @@ namespace LongHaulOverhaul.VehicleScripts
             }
 
             // Restore Colliders
-            if (ConfigManager.Settings.OptimizePalletOnTowCarColliders && state.ColliderStates != null)
+            if (state.ColliderStates != null)
             {
                 Collider[] colliders = obj.GetComponents<Collider>();
                 // Flags are applied by position and the loop stops at the shorter length. For
@@ -515,7 +517,7 @@ namespace LongHaulOverhaul.VehicleScripts
             }
 
             // Restore Scripts
-            if (ConfigManager.Settings.OptimizePalletOnTowCarScripts && state.ScriptStates != null)
+            if (state.ScriptStates != null)
             {
                 MonoBehaviour[] scripts = obj.GetComponents<MonoBehaviour>();
                 // Scripts are paired by position in the same way, and this component is skipped.

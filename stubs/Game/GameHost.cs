@@ -1,8 +1,9 @@
 /*
  * Plain stand-in for the game's own start-up and save loading, shared by the example and the
- * tests: it builds the item database with its prefabs (trailers with their grip, wheels and rear
- * lights, the tow hook, a pallet) and loads a small world from them as the game loads a save: the
- * main script, the player, a truck with an engine and driven wheels, and two trailers
+ * tests: it builds the item database with its prefabs (trailers with their body, grip, wheels and
+ * rear lights, the tow hook with its pickup and attach parts, a pallet) and loads a small world
+ * from them as the game loads a save: the main script, the player, a truck with an engine,
+ * driven wheels and its ground effects (talajnezo with its slide sound), and two trailers
  * Instantiated from the prefabs and hooked one behind the other through their grips.
  */
 using System.Collections.Generic;
@@ -32,12 +33,15 @@ public static class GameHost
         var db = new GameObject("itemdatabase").AddComponent<itemdatabase>();
         db.gbus02Utanfuto = TrailerPrefab("gbus02Utanfuto");
         db.gbus02UtanfutoFull = TrailerPrefab("gbus02UtanfutoFull");
-        db.gutanfuto = TrailerPrefab("Utanfuto");
+        db.gutanfuto = TrailerPrefab("UtanFuto");
         db.gutanfutofull = TrailerPrefab("UtanfutoFull");
         db.gtowinghook = EngineHost.MakePrefab(new GameObject("TowingHook"));
+        db.gtowinghook.AddComponent<pickupable>();
+        db.gtowinghook.AddComponent<attachablescript>();
         db.graklap = EngineHost.MakePrefab(new GameObject("Raklap"));
         db.graklap.AddComponent<BoxCollider>();
         db.graklap.AddComponent<Rigidbody>().mass = 25f;
+        db.graklap.AddComponent<MeshRenderer>();
         db.gfelni = EngineHost.MakePrefab(new GameObject("Felni"));
         db.ggumi = EngineHost.MakePrefab(new GameObject("Gumi"));
         itemdatabase.d = db;
@@ -51,6 +55,7 @@ public static class GameHost
         trailer.AddComponent<utanfutoscript>();
         trailer.AddComponent<tosaveitemscript>();
         trailer.AddComponent<BoxCollider>().size = new Vector3(2.5f, 1.5f, 7f);
+        trailer.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard")) { name = "TrailerPaint" };
         trailer.AddComponent<Rigidbody>().mass = 2000f;
         ConfigurableJoint joint = trailer.AddComponent<ConfigurableJoint>();
 
@@ -97,16 +102,16 @@ public static class GameHost
         return collider;
     }
 
+    /// <summary>The rear lights on the body's root, where the mod reads them, with two lamps.</summary>
     private static void Lights(GameObject body)
     {
-        GameObject lights = Child(body, "RearLights", new Vector3(0f, 0.8f, -3.5f));
-        rearlights rear = lights.AddComponent<rearlights>();
+        rearlights rear = body.AddComponent<rearlights>();
         rear.FLampOn = LampOn;
         rear.FLampOff = LampOff;
         var lamps = new List<Renderer>();
         foreach (float x in new[] { -1f, 1f })
         {
-            Renderer lamp = Child(lights, "FLamp", new Vector3(x, 0f, 0f)).AddComponent<MeshRenderer>();
+            Renderer lamp = Child(body, x < 0f ? "FLamp (1)" : "FLamp (2)", new Vector3(x, 0.8f, -3.5f)).AddComponent<MeshRenderer>();
             lamp.material = LampOff;
             lamps.Add(lamp);
         }
@@ -141,6 +146,8 @@ public static class GameHost
         car.WHDriven.Add(Wheel(truck, car, new Vector3(-1f, 0f, -2.5f)));
         car.WHDriven.Add(Wheel(truck, car, new Vector3(1f, 0f, -2.5f)));
         Lights(truck);
+        talajnezo ground = Child(truck, "dust", Vector3.zero).AddComponent<talajnezo>();
+        ground.SlideSource = Child(ground.gameObject, "slideSource", Vector3.zero).AddComponent<AudioSource>();
         truck.SetActive(true);
         world.Truck = car;
 

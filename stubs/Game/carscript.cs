@@ -2,8 +2,9 @@
  * Plain stand-in for the game's carscript class, written from the mod's calls (src/ reads and
  * writes these fields, patches AutoShift, SetWheel and Update, and reaches the private fields
  * below by name through Harmony's AccessTools). No vehicle physics: Update copies the pedal
- * inputs to the outputs, runs AutoShift when the gearbox is automatic and hands the engine's
- * torque and the brakes to the driven wheels through SetWheel.
+ * inputs to the outputs, runs AutoShift when the gearbox is automatic, holds the engine at the
+ * speed the wheels turn it in gear, and hands the engine's torque and the brakes to the driven
+ * wheels through SetWheel.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -118,6 +119,14 @@ public class carscript : MonoBehaviour
         {
             Engine.gas = throttle;
             Engine.clutch = clutch;
+            // In gear with the clutch in, the engine turns with the driven wheels rolling at the
+            // car's speed (through the gear and differential), never below idle.
+            float ratio = GearRatio(gear);
+            if (Engine.running && ratio != 0f && clutch < 1f && WHDriven.Count > 0 && WHDriven[0] != null)
+            {
+                float roadRpm = Mathf.Abs(speed / 3.6f / (2f * Mathf.PI * WHDriven[0].radius) * 60f * ratio * differentialRatio);
+                Engine.rpm = Mathf.Lerp(Engine.rpm, Mathf.Max(roadRpm, Engine.shutdownRpm + 200f), 1f - clutch);
+            }
         }
 
         currentTorque = 0f;

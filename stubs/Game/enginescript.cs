@@ -26,13 +26,14 @@ public class enginescript : MonoBehaviour
     public float brakeOutput;
 
     /// <summary>
-    /// Torque in Nm over engine speed in rpm.
+    /// Torque in Nm over engine speed in rpm; none past 3000.
     /// </summary>
     public AnimationCurve torqueCurve = new AnimationCurve(
         new Keyframe(0f, 0f),
         new Keyframe(1000f, 900f),
         new Keyframe(1500f, 1200f),
-        new Keyframe(2500f, 800f));
+        new Keyframe(2500f, 800f),
+        new Keyframe(3000f, 0f));
 
     public float temp = 20f;
     public float OilWeak;
