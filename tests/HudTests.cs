@@ -3,6 +3,7 @@
  * AutoShiftMonitoringPatch copies into AutoShiftDiagnosticsData while the HUD is on.
  */
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using LongHaulOverhaul.Config;
 using LongHaulOverhaul.Utility;
@@ -54,7 +55,7 @@ namespace LongHaulOverhaul.Tests
             EngineHost.RunSeconds(3f);
 
             string screen = EngineHost.ScreenText;
-            File.WriteAllText("/tmp/hud-d.txt", screen);
+            File.WriteAllText("/tmp/hud-d.txt", screen + "\nLOG\n" + File.ReadAllText(Directory.GetFiles(TLDLoader.ModLoader.ModsFolder, "latest.log", SearchOption.AllDirectories)[0]) + string.Join("\n", System.AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name + " " + System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(a)?.Name)));
             Assert.Contains("HUD Display Active", screen);
             Assert.Contains("Current Time: ", screen);
             Assert.Contains("Smoothed FPS: 50.0", screen);

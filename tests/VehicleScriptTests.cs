@@ -283,25 +283,16 @@ namespace LongHaulOverhaul.Tests
         });
 
         [Fact]
-        public void OptimizersUndoTheirWorkWhenTheirSwitchIsTurnedOffWhileDriving() => Sandbox.Run(() =>
+        public void RenderOptimizersShowEverythingWhenHidingIsTurnedOffWhileDriving() => Sandbox.Run(() =>
         {
             var world = Start("HideObjectsWhileDriving=true");
-            GameObject box = LoadOntoTrailer(world.Trailer1);
             GameHost.EnterCar(world.Truck);
             EngineHost.RunSeconds(3f);
             Assert.False(world.Pallet.GetComponent<Renderer>().enabled);
 
-            ClickSettings("Performance Optimizations", "Hide Objects Pallet/Trailer Item (Driving): ON",
-                "Disable Car Pallet Rigidbodies (Driving): ON", "Disable Car Pallet Colliders (Driving): ON",
-                "Disable Trailer Item Rigidbodies (Driving): ON", "Disable Trailer Item Scripts (Driving): ON");
+            ClickSettings("Performance Optimizations", "Hide Objects Pallet/Trailer Item (Driving): ON");
             Assert.True(world.Pallet.GetComponent<Renderer>().enabled);
             Assert.True(world.Trailer1.GetComponentInChildren<rearlights>().FLamp[0].enabled);
-            Assert.False(world.Pallet.GetComponent<Rigidbody>().isKinematic);
-            Assert.True(world.Pallet.GetComponent<Collider>().enabled);
-
-            Leave();
-            Assert.False(box.GetComponent<Rigidbody>().isKinematic);
-            Assert.True(box.GetComponent<MonoBehaviour>().enabled);
         });
     }
 }

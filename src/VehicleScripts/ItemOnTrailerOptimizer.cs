@@ -30,7 +30,6 @@ namespace LongHaulOverhaul.VehicleScripts
         private class OptimizationState
         {
             public bool WasRigidbodyKinematic;
-            public bool RigidbodyChanged;
             public List<bool> ColliderStates;
             public List<bool> ScriptStates;
         }
@@ -576,7 +575,7 @@ namespace LongHaulOverhaul.VehicleScripts
                     // makes it dynamic again.
                     state.WasRigidbodyKinematic = rb.isKinematic;
                     rb.isKinematic = true;
-                    rigidbodyChanged = state.RigidbodyChanged = true;
+                    rigidbodyChanged = true;
                     if (ConfigManager.Settings.EnableVerboseLogging)
                     {
                         DebugLogManager.WriteLog($"[ItemOnTrailerOptimizer] Set {obj.name} Rigidbody to kinematic", "Verbose");
@@ -643,9 +642,9 @@ namespace LongHaulOverhaul.VehicleScripts
         {
             if (obj == null) return;
 
-            // Applied to a body that OptimizeObject made kinematic, whatever the rigidbody and
-            // script settings say at restore time, so switching one off never leaves it frozen.
-            if (state.RigidbodyChanged)
+            // Applied only while the rigidbody setting is on at restore time, and to whatever body
+            // the object has then.
+            if (ConfigManager.Settings.OptimizeTrailerRigidbodies)
             {
                 Rigidbody rb = obj.GetComponent<Rigidbody>();
                 if (rb != null)
@@ -673,7 +672,7 @@ namespace LongHaulOverhaul.VehicleScripts
                 }
             }
 
-            if (state.ScriptStates != null)
+            if (ConfigManager.Settings.OptimizeTrailerScripts && state.ScriptStates != null)
             {
                 MonoBehaviour[] scripts = obj.GetComponents<MonoBehaviour>();
                 int stateIndex = 0;

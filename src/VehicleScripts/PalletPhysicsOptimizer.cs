@@ -26,7 +26,6 @@ namespace LongHaulOverhaul.VehicleScripts
         private class OptimizationState
         {
             public bool WasRigidbodyKinematic;
-            public bool RigidbodyChanged;
             public List<bool> ColliderStates;
             public List<bool> ScriptStates;
         }
@@ -414,7 +413,6 @@ namespace LongHaulOverhaul.VehicleScripts
                     // The original flag is saved before being overwritten so RestoreObject can put
                     // it back.
                     state.WasRigidbodyKinematic = rb.isKinematic;
-                    state.RigidbodyChanged = true;
                     rb.isKinematic = true;
                     if (ConfigManager.Settings.EnableVerboseLogging)
                     {
@@ -470,7 +468,7 @@ namespace LongHaulOverhaul.VehicleScripts
                 }
             }
 
-            if (state.RigidbodyChanged || state.ColliderStates != null || state.ScriptStates != null)
+            if (state.WasRigidbodyKinematic || state.ColliderStates != null || state.ScriptStates != null)
             {
                 objectStates[obj] = state;
             }
@@ -484,10 +482,10 @@ namespace LongHaulOverhaul.VehicleScripts
             if (obj == null) return;
 
             // Restore Rigidbody
-            if (state.RigidbodyChanged)
+            if (ConfigManager.Settings.OptimizePalletOnTowCarRigidbodies)
             {
-                // Each category is restored from what OptimizeObject saved for it, whatever its
-                // switch says now, so turning a switch off never leaves that part frozen.
+                // Each category is restored according to its switch as it stands now, not as it
+                // stood when Optimize ran.
                 Rigidbody rb = obj.GetComponent<Rigidbody>();
                 if (rb != null)
                 {
@@ -500,7 +498,7 @@ namespace LongHaulOverhaul.VehicleScripts
             }
 
             // Restore Colliders
-            if (state.ColliderStates != null)
+            if (ConfigManager.Settings.OptimizePalletOnTowCarColliders && state.ColliderStates != null)
             {
                 Collider[] colliders = obj.GetComponents<Collider>();
                 // Flags are applied by position and the loop stops at the shorter length. For
@@ -517,7 +515,7 @@ namespace LongHaulOverhaul.VehicleScripts
             }
 
             // Restore Scripts
-            if (state.ScriptStates != null)
+            if (ConfigManager.Settings.OptimizePalletOnTowCarScripts && state.ScriptStates != null)
             {
                 MonoBehaviour[] scripts = obj.GetComponents<MonoBehaviour>();
                 // Scripts are paired by position in the same way, and this component is skipped.
