@@ -3,7 +3,6 @@
  * AutoShiftMonitoringPatch copies into AutoShiftDiagnosticsData while the HUD is on.
  */
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using LongHaulOverhaul.Config;
 using LongHaulOverhaul.Utility;
@@ -55,7 +54,6 @@ namespace LongHaulOverhaul.Tests
             EngineHost.RunSeconds(3f);
 
             string screen = EngineHost.ScreenText;
-            File.WriteAllText("/tmp/hud-d.txt", screen + "\nLOG\n" + File.ReadAllText(Directory.GetFiles(TLDLoader.ModLoader.ModsFolder, "latest.log", SearchOption.AllDirectories)[0]) + string.Join("\n", System.AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name + " " + System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(a)?.Name)));
             Assert.Contains("HUD Display Active", screen);
             Assert.Contains("Current Time: ", screen);
             Assert.Contains("Smoothed FPS: 50.0", screen);
@@ -64,7 +62,7 @@ namespace LongHaulOverhaul.Tests
             Assert.Contains("Using Input: False", screen);
             Assert.Contains($"Trailer: {world.Trailer1.name} (Object ID: {world.Trailer1.GetInstanceID()}, Save ID: 7)", screen);
             Assert.Contains($"Matched Grip: {world.Grip1.name} (Object ID: {world.Grip1.GetInstanceID()})", screen);
-            Assert.Contains($"Wheel RPM (wrpm): {world.Truck.Engine.wrpm:F2}", screen);
+            Assert.Contains($"Max RPM: {world.Truck.Engine.maxRpm:F2}", screen);
             Assert.Contains($"Current Gear: {world.Truck.gear}", screen);
             Assert.Contains("Throttle Pressed: True", screen);
             Assert.Contains("Gear 1: RPM ", screen);
@@ -80,15 +78,16 @@ namespace LongHaulOverhaul.Tests
             EngineHost.RunSeconds(2f);
             float Private(string name) => (float)typeof(carscript).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world.Truck);
 
-            enginescript engine = world.Truck.Engine;
-            Assert.Equal(engine.maxRpm, AutoShiftDiagnosticsData.EngineMaxRpm);
-            Assert.Equal(engine.suppliedFuel, AutoShiftDiagnosticsData.EngineSuppliedFuel);
-            Assert.Equal(engine.gas, AutoShiftDiagnosticsData.EngineGas);
+            Assert.Equal(world.Truck.Engine.maxRpm, AutoShiftDiagnosticsData.EngineMaxRpm);
+            Assert.Equal(world.Truck.Engine.running, AutoShiftDiagnosticsData.EngineRunning);
             Assert.Equal(world.Truck.gear, AutoShiftDiagnosticsData.CurrentGear);
             Assert.Equal(Private("transMissionLerp"), AutoShiftDiagnosticsData.TransmissionLerp);
             Assert.Equal(Private("maxTorque"), AutoShiftDiagnosticsData.MaxTorque);
             Assert.True(AutoShiftDiagnosticsData.MaxTorque > 0f);
             Assert.True(AutoShiftDiagnosticsData.PressedForward);
+            Assert.Equal(world.Truck.Engine.consumedFuel, AutoShiftDiagnosticsData.EngineConsumedFuel);
+            Assert.Equal(world.Truck.Engine.gas, AutoShiftDiagnosticsData.EngineGas);
+            Assert.True(AutoShiftDiagnosticsData.EngineGas > 0f);
 
             Set("EnableHUD", false);
             EngineHost.Run(1);

@@ -1,12 +1,13 @@
 /*
- * Runs each test body in a fresh load of the stand-ins, the mod and this test assembly, so the
- * mod's static state, the engine's world and the Harmony patches of one test never reach another.
+ * Runs each test body in a process of its own, as the game runs one copy of the mod: the mod's
+ * static state, the engine's world and the Harmony patches of one test never reach another.
+ * Main is this assembly's entry point in that process: it runs the body named by its token.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
+using Xunit.Sdk;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,51 +15,43 @@ namespace LongHaulOverhaul.Tests
 {
     public static class Sandbox
     {
-        private static readonly string[] Fresh = { "Stubs", "LongHaulOverhaul", "LongHaulOverhaul.Tests" };
-
-        private sealed class Context : AssemblyLoadContext
-        {
-            private readonly string folder;
-
-            public Context(string folder) : base("test-sandbox")
-            {
-                this.folder = folder;
-            }
-
-            protected override Assembly Load(AssemblyName name) =>
-                Array.IndexOf(Fresh, name.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(folder, name.Name + ".dll")) : null;
-        }
-
-        /// <summary>
-        /// Harmony's field and method helpers resolve the types they emit by assembly name and keep
-        /// what they found; each sandbox's copies have the same names, so that memory is dropped.
-        /// </summary>
-        private static void ForgetResolvedAssemblies()
-        {
-            Type helper = Type.GetType("MonoMod.Utils.ReflectionHelper, 0Harmony");
-            foreach (string cache in new[] { "AssemblyCache", "AssembliesCache", "ResolveReflectionCache" })
-            {
-                (helper?.GetField(cache, BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as System.Collections.IDictionary)?.Clear();
-            }
-        }
-
-        /// <summary>Runs the body (a lambda that captures nothing) in its own load of the assemblies.</summary>
+        /// <summary>Runs the body (a lambda that captures nothing) in a new process and fails with its output when it fails.</summary>
         public static void Run(Action body)
         {
-            MethodInfo method = body.Method;
-            string folder = Path.GetDirectoryName(typeof(Sandbox).Assembly.Location);
-            var context = new Context(folder);
-            Assembly tests = context.LoadFromAssemblyName(typeof(Sandbox).Assembly.GetName());
-            MethodBase copy = tests.ManifestModule.ResolveMethod(method.MetadataToken);
-            object target = copy.IsStatic ? null : Activator.CreateInstance(copy.DeclaringType, true);
-            ForgetResolvedAssemblies();
+            string host = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
+            var start = new ProcessStartInfo(host)
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            start.ArgumentList.Add("exec");
+            start.ArgumentList.Add(typeof(Sandbox).Assembly.Location);
+            start.ArgumentList.Add(body.Method.MetadataToken.ToString());
+            using Process process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                string tail = output.Length > 4000 ? output.Substring(output.Length - 4000) : output;
+                throw new XunitException(error.Result + Environment.NewLine + "--- output ---" + Environment.NewLine + tail);
+            }
+        }
+
+        public static int Main(string[] args)
+        {
+            MethodBase method = typeof(Sandbox).Assembly.ManifestModule.ResolveMethod(int.Parse(args[0]));
+            object target = method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType, true);
             try
             {
-                copy.Invoke(target, null);
+                method.Invoke(target, null);
+                return 0;
             }
-            catch (TargetInvocationException ex) when (ex.InnerException != null)
+            catch (TargetInvocationException ex)
             {
-                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                Console.Error.WriteLine(ex.InnerException);
+                return 1;
             }
         }
     }

@@ -170,10 +170,9 @@ namespace LongHaulOverhaul.Config
         /// <summary>
         /// ConfigVersion is always written first. Settings with no version yet are stamped with the
         /// current one, while a loaded older version is kept until the version popup is answered.
-        /// Only fields that carry ConfigSettingAttribute are written,
-        /// and types other than KeyCode, float, bool and string are logged and skipped. For
-        /// example, a float 1.234 is written as "1.23", true as "true", and a KeyCode as its enum
-        /// name.
+        /// Only fields that carry ConfigSettingAttribute are written, and types other than KeyCode,
+        /// float, bool and string are logged and skipped. For example, a float 1.234 is written as
+        /// "1.23", true as "true", and a KeyCode as its enum name.
         /// </summary>
         public static void SaveToConfigFile()
         {

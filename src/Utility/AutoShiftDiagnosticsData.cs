@@ -74,8 +74,8 @@ namespace LongHaulOverhaul.Utility
         /// <summary>
         /// Keyed by gear number, and each entry is the estimated engine rpm and wheel torque in that
         /// gear. The dictionary is created once when the class loads; Reset clears this same object,
-        /// so any code holding the reference sees it empty. The public setter allows replacing it, and if it is set to
-        /// null, Reset throws when it calls Clear.
+        /// so any code holding the reference sees it empty. The public setter allows replacing it,
+        /// and if it is set to null, Reset throws when it calls Clear.
         /// </summary>
         public static Dictionary<int, (float Rpm, float Torque)> GearEstimates { get; set; } = new Dictionary<int, (float, float)>();
         public static float TargetRpm { get; set; }
