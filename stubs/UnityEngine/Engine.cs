@@ -44,8 +44,6 @@ namespace UnityEngine
             return method;
         }
 
-        internal static bool HasMessage(Component c, string message) => FindMessage(c.GetType(), message) != null;
-
         internal static void Invoke(MonoBehaviour behaviour, string message)
         {
             MethodInfo method = FindMessage(behaviour.GetType(), message);
@@ -298,7 +296,6 @@ namespace UnityEngine
             }
             copy.transform.localPosition = source.transform.position;
             copy.transform.localRotation = source.transform.rotation;
-            copy.transform.localScale = source.transform.localScale;
             if (parent != null)
             {
                 copy.transform.SetParent(parent, position.HasValue);
@@ -318,7 +315,7 @@ namespace UnityEngine
 
         private static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name) { layer = source.layer, tag = source.tag, isStatic = source.isStatic };
+            var copy = new GameObject(source.name) { layer = source.layer, tag = source.tag };
             if (!source.activeSelf)
             {
                 copy.SetActive(false);
@@ -327,7 +324,6 @@ namespace UnityEngine
             map[source.transform] = copy.transform;
             copy.transform.localPosition = source.transform.localPosition;
             copy.transform.localRotation = source.transform.localRotation;
-            copy.transform.localScale = source.transform.localScale;
             // The copy stays out of the world (as a prefab) until the whole hierarchy is built.
             copy.isPrefab = true;
             foreach (Component c in source.components.Skip(1))
@@ -427,37 +423,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in Coroutines.Where(c => ReferenceEquals(c.Owner, owner) && c.Stack.Contains(routine)).ToArray())
-            {
-                StopCoroutine(co);
-            }
-        }
-
-        internal static void StopAllCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine co in Coroutines.Where(c => ReferenceEquals(c.Owner, owner)).ToArray())
-            {
-                StopCoroutine(co);
-            }
-        }
-
-        internal static IEnumerator InvokeLater(MonoBehaviour owner, string methodName, float delay, float repeatRate)
-        {
-            yield return new WaitForSeconds(delay);
-            do
-            {
-                MethodInfo method = owner.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                method?.Invoke(owner, null);
-                if (repeatRate >= 0f)
-                {
-                    yield return new WaitForSeconds(repeatRate);
-                }
-            }
-            while (repeatRate >= 0f);
-        }
-
         /// <summary>Runs the coroutine until its next yield and records what it waits for.</summary>
         private static void Advance(Coroutine co)
         {
@@ -534,16 +499,8 @@ namespace UnityEngine
             {
                 case WaitForEndOfFrame _:
                     return phase == "EndOfFrame";
-                case WaitForFixedUpdate _:
-                    return phase == "FixedUpdate";
                 case WaitForSeconds _:
                     return phase == "Update" && Time.time >= co.ReadyTime;
-                case WaitForSecondsRealtime realtime:
-                    return phase == "Update" && realtime.Ready;
-                case Coroutine other:
-                    return phase == "Update" && other.Done;
-                case CustomYieldInstruction custom:
-                    return phase == "Update" && !custom.keepWaiting;
                 default:
                     return phase == "Update" && Time.frameCount >= co.ReadyFrame;
             }
@@ -582,57 +539,6 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction
     {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset()
-        {
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => predicate();
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float until;
-
-        public WaitForSecondsRealtime(float time)
-        {
-            until = Time.unscaledTime + time;
-        }
-
-        internal bool Ready => Time.unscaledTime >= until;
-        public override bool keepWaiting => !Ready;
     }
 
     /// <summary>
@@ -697,7 +603,6 @@ namespace UnityEngine
             {
                 Time.BeginFixedStep();
                 Engine.Broadcast("FixedUpdate");
-                Engine.ResumeCoroutines("FixedUpdate");
                 Time.EndFixedStep();
             }
             Engine.RunStarts();
@@ -707,7 +612,6 @@ namespace UnityEngine
             GUI.RunPasses();
             Engine.ResumeCoroutines("EndOfFrame");
             Engine.ProcessDestroys();
-            Input.EndFrame();
         }
 
         public static void Run(int frames)
@@ -733,9 +637,6 @@ namespace UnityEngine
 
         /// <summary>Presses a key: a KeyDown event in the next frame's GUI passes, and Input.GetKeyDown for that frame.</summary>
         public static void PressKey(KeyCode key) => GUI.HostPress(key);
-
-        /// <summary>Takes keyboard focus away from every text field.</summary>
-        public static void Unfocus() => GUI.FocusControl(null);
 
         /// <summary>The text the last frame's OnGUI passes showed, one line each.</summary>
         public static IReadOnlyList<string> ScreenLines => GUI.Screen;

@@ -16,14 +16,8 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
-        MouseMove = 2,
-        MouseDrag = 3,
         KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
-        Layout = 8,
-        Ignore = 11,
         Used = 12
     }
 
@@ -31,34 +25,13 @@ namespace UnityEngine
     {
         Normal,
         Bold,
-        Italic,
-        BoldAndItalic
+        Italic
     }
 
     public enum TextAnchor
     {
         UpperLeft,
-        UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
-    }
-
-    public enum TextClipping
-    {
-        Overflow,
-        Clip
-    }
-
-    public enum ScaleMode
-    {
-        StretchToFill,
-        ScaleAndCrop,
-        ScaleToFit
+        MiddleLeft
     }
 
     public class Event
@@ -67,44 +40,11 @@ namespace UnityEngine
 
         public EventType type { get; set; }
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public Vector2 mousePosition { get; set; }
-        public int button { get; set; }
-        public int clickCount { get; set; }
-        public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag;
 
         /// <summary>The label the host clicked, for a mouse event.</summary>
         internal string ClickedLabel;
 
         public void Use() => type = EventType.Used;
-    }
-
-    public class GUIContent
-    {
-        public string text;
-        public string tooltip;
-        public Texture image;
-
-        public GUIContent()
-        {
-        }
-
-        public GUIContent(string text)
-        {
-            this.text = text;
-        }
-
-        public GUIContent(string text, string tooltip)
-        {
-            this.text = text;
-            this.tooltip = tooltip;
-        }
-
-        public static GUIContent none => new GUIContent("");
     }
 
     public class GUIStyleState
@@ -117,31 +57,12 @@ namespace UnityEngine
 
     public class GUIStyle
     {
-        public string name = "";
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public TextClipping clipping;
-        public bool richText = true;
         public bool wordWrap;
-        public float fixedWidth;
-        public float fixedHeight;
-        public bool stretchWidth = true;
-        public bool stretchHeight;
-        public Vector2 contentOffset;
-        public Font font;
         public GUIStyleState normal = new GUIStyleState();
-        public GUIStyleState hover = new GUIStyleState();
-        public GUIStyleState active = new GUIStyleState();
-        public GUIStyleState focused = new GUIStyleState();
-        public GUIStyleState onNormal = new GUIStyleState();
-        public GUIStyleState onHover = new GUIStyleState();
-        public GUIStyleState onActive = new GUIStyleState();
-        public GUIStyleState onFocused = new GUIStyleState();
         public RectOffset padding = new RectOffset();
-        public RectOffset margin = new RectOffset();
-        public RectOffset border = new RectOffset();
-        public RectOffset overflow = new RectOffset();
 
         public GUIStyle()
         {
@@ -153,62 +74,20 @@ namespace UnityEngine
             {
                 return;
             }
-            name = other.name;
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
             alignment = other.alignment;
-            clipping = other.clipping;
-            richText = other.richText;
             wordWrap = other.wordWrap;
-            fixedWidth = other.fixedWidth;
-            fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth;
-            stretchHeight = other.stretchHeight;
-            contentOffset = other.contentOffset;
-            font = other.font;
             normal = other.normal.Copy();
-            hover = other.hover.Copy();
-            active = other.active.Copy();
-            focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy();
-            onHover = other.onHover.Copy();
-            onActive = other.onActive.Copy();
-            onFocused = other.onFocused.Copy();
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
         }
-
-        public float lineHeight => (fontSize > 0 ? fontSize : 13) * 1.2f;
-
-        public Vector2 CalcSize(GUIContent content) =>
-            new Vector2((content?.text ?? "").Length * (fontSize > 0 ? fontSize : 13) * 0.55f + padding.horizontal, lineHeight + padding.vertical);
-
-        public float CalcHeight(GUIContent content, float width) => lineHeight + padding.vertical;
-
-        public static GUIStyle none => new GUIStyle();
-
-        public static implicit operator GUIStyle(string styleName) => new GUIStyle { name = styleName };
-    }
-
-    public class Font : Object
-    {
     }
 
     public class GUISkin
     {
-        public Font font;
-        public GUIStyle label = new GUIStyle { name = "label" };
-        public GUIStyle box = new GUIStyle { name = "box" };
-        public GUIStyle button = new GUIStyle { name = "button" };
-        public GUIStyle textField = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea = new GUIStyle { name = "textarea" };
-        public GUIStyle toggle = new GUIStyle { name = "toggle" };
-        public GUIStyle window = new GUIStyle { name = "window" };
-        public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalScrollbar = new GUIStyle { name = "verticalscrollbar" };
-        public GUIStyle scrollView = new GUIStyle { name = "scrollview" };
+        public GUIStyle label = new GUIStyle();
+        public GUIStyle box = new GUIStyle();
+        public GUIStyle button = new GUIStyle();
     }
 
     public sealed class GUILayoutOption
@@ -225,7 +104,6 @@ namespace UnityEngine
 
     public class TextEditor
     {
-        public string text = "";
         public int cursorIndex;
         public int selectIndex;
     }
@@ -246,8 +124,6 @@ namespace UnityEngine
             }
         }
 
-        public static int hotControl { get; set; }
-
         public static object GetStateObject(Type t, int controlID)
         {
             if (!stateObjects.TryGetValue((t, controlID), out object state))
@@ -258,23 +134,11 @@ namespace UnityEngine
             return state;
         }
 
-        public static int GetControlID(FocusType focus) => 0;
-
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             GUI.matrix = GUI.matrix * Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.Euler(0f, 0f, angle), Vector3.one)
                 * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
         }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-        }
-    }
-
-    public enum FocusType
-    {
-        Passive,
-        Keyboard
     }
 
     public static class GUI
@@ -291,11 +155,6 @@ namespace UnityEngine
         private static readonly Regex richText = new Regex("</?(color|b|i|size)[^>]*>");
 
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
-        public static int depth { get; set; }
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
@@ -324,8 +183,7 @@ namespace UnityEngine
 
         internal static void HostPress(KeyCode key)
         {
-            pendingEvents.Add(new Event { type = EventType.KeyDown, keyCode = key, character = key == KeyCode.Return ? '\n' : '\0' });
-            Input.Press(key);
+            pendingEvents.Add(new Event { type = EventType.KeyDown, keyCode = key });
         }
 
         /// <summary>Runs one pass per pending host event, then the Repaint pass whose text becomes the screen.</summary>
@@ -425,19 +283,13 @@ namespace UnityEngine
             {
                 typed.Remove(controlName);
                 text = value;
-                changed = true;
             }
             Show("{" + text + "}");
             return text;
         }
 
-        public static void Label(Rect position, string text) => Show(text);
         public static void Label(Rect position, string text, GUIStyle style) => Show(text);
-        public static void Label(Rect position, GUIContent content) => Show(content?.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Show(content?.text);
-        public static void Box(Rect position, string text) => Show(text);
         public static void Box(Rect position, string text, GUIStyle style) => Show(text);
-        public static void Box(Rect position, GUIContent content) => Show(content?.text);
 
         public static bool Button(Rect position, string text)
         {
@@ -445,18 +297,7 @@ namespace UnityEngine
             return Clicked(text);
         }
 
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, text);
-
-        public static bool Toggle(Rect position, bool value, string text)
-        {
-            Show((value ? "[x] " : "[ ] ") + text);
-            return Clicked(text) ? !value : value;
-        }
-
         public static string TextField(Rect position, string text) => Field(text);
-        public static string TextField(Rect position, string text, GUIStyle style) => Field(text);
-        public static string TextField(Rect position, string text, int maxLength) => Field(text);
-        public static string TextArea(Rect position, string text) => Field(text);
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
@@ -468,12 +309,7 @@ namespace UnityEngine
         {
         }
 
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode)
-        {
-        }
-
         public static void BeginGroup(Rect position) => BeginLine();
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginLine();
         public static void EndGroup() => EndLine();
 
         public static void SetNextControlName(string name) => nextControlName = name;
@@ -485,36 +321,17 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinWidth(float width) => new GUILayoutOption("MinWidth", width);
-        public static GUILayoutOption MaxWidth(float width) => new GUILayoutOption("MaxWidth", width);
-        public static GUILayoutOption MinHeight(float height) => new GUILayoutOption("MinHeight", height);
-        public static GUILayoutOption MaxHeight(float height) => new GUILayoutOption("MaxHeight", height);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand ? 1f : 0f);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand ? 1f : 0f);
 
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Show(content?.text);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(content?.text);
-        public static void Box(string text, params GUILayoutOption[] options) => GUI.Show(text);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
 
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(default, text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(default, text);
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(default, content?.text);
-
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(default, value, text);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Toggle(default, value, text);
 
         public static string TextField(string text, params GUILayoutOption[] options) => GUI.Field(text);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Field(text);
-        public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Field(text);
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>
-            GUI.HorizontalSlider(default, value, leftValue, rightValue);
-
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) =>
             GUI.HorizontalSlider(default, value, leftValue, rightValue);
 
         public static void Space(float pixels)
@@ -526,41 +343,22 @@ namespace UnityEngine
         }
 
         public static void BeginHorizontal(params GUILayoutOption[] options) => GUI.BeginLine();
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GUI.BeginLine();
         public static void EndHorizontal() => GUI.EndLine();
 
         public static void BeginVertical(params GUILayoutOption[] options) => GUI.BeginColumn();
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GUI.BeginColumn();
 
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            GUI.BeginColumn();
-            GUI.Show(text);
-        }
-
         public static void EndVertical() => GUI.EndColumn();
-
-        public static void BeginArea(Rect screenRect)
-        {
-        }
 
         public static void BeginArea(Rect screenRect, GUIStyle style)
         {
         }
-
-        public static void BeginArea(Rect screenRect, string text) => GUI.Show(text);
-
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => GUI.Show(text);
 
         public static void EndArea()
         {
         }
 
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
-
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
 
         public static void EndScrollView()
         {
@@ -570,7 +368,5 @@ namespace UnityEngine
     public static class GUILayoutUtility
     {
         public static Rect GetRect(float width, float height) => new Rect(0f, 0f, width, height);
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0f, 0f, width, height);
-        public static Rect GetLastRect() => new Rect(0f, 0f, 0f, 0f);
     }
 }

@@ -30,8 +30,6 @@ namespace UnityEngine
             set => objectName = value;
         }
 
-        public HideFlags hideFlags { get; set; }
-
         public int GetInstanceID() => instanceId;
 
         public static bool operator ==(Object a, Object b)
@@ -57,8 +55,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Engine.QueueDestroy(obj);
 
-        public static void Destroy(Object obj, float t) => Engine.QueueDestroy(obj);
-
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
@@ -67,35 +63,8 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.FindLive(typeof(T)).Cast<T>().ToArray();
 
-        public static Object[] FindObjectsOfType(Type type) => Engine.FindLive(type).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object => Engine.FindLive(typeof(T)).Cast<T>().FirstOrDefault();
-
-        public static T Instantiate<T>(T original) where T : Object => Engine.Instantiate(original, null, null, null);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Engine.Instantiate(original, position, rotation, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Engine.Instantiate(original, position, rotation, parent);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Engine.Instantiate(original, null, null, parent);
-    }
-
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
-
-    public enum SendMessageOptions
-    {
-        RequireReceiver,
-        DontRequireReceiver
     }
 
     public sealed class GameObject : Object
@@ -106,10 +75,6 @@ namespace UnityEngine
         internal bool isPrefab;
         private bool active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -119,21 +84,11 @@ namespace UnityEngine
             Engine.Register(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         /// <summary>True while the object is part of the running world, not a prefab and not destroyed.</summary>
         internal bool InWorld => !destroyed && !transform.root.gameObject.isPrefab;
@@ -170,14 +125,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
 
-        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
 
         public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
@@ -185,8 +132,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
 
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-
-        public Component GetComponentInChildren(Type type) => GetComponentsInChildren(type, false).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
@@ -212,33 +157,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                result.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return result.ToArray();
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (Component c in components.ToArray())
-            {
-                if (c is MonoBehaviour mb)
-                {
-                    Engine.Invoke(mb, methodName);
-                }
-            }
-        }
-
-        public static GameObject Find(string name) =>
-            Engine.FindLive(typeof(GameObject)).Cast<GameObject>().FirstOrDefault(g => g.name == name);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Engine.FindLive(typeof(GameObject)).Cast<GameObject>().Where(g => g.tag == tag).ToArray();
     }
 
     public class Component : Object
@@ -263,28 +181,11 @@ namespace UnityEngine
             set => attachedObject.name = value;
         }
 
-        public string tag
-        {
-            get => attachedObject.tag;
-            set => attachedObject.tag = value;
-        }
-
-        public bool CompareTag(string otherTag) => attachedObject.CompareTag(otherTag);
         public T GetComponent<T>() => attachedObject.GetComponent<T>();
-        public Component GetComponent(Type type) => attachedObject.GetComponent(type);
-        public Component GetComponent(string type) => attachedObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => attachedObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => attachedObject.GetComponents<T>();
-        public Component[] GetComponents(Type type) => attachedObject.GetComponents(type);
         public T GetComponentInChildren<T>() => attachedObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => attachedObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => attachedObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => attachedObject.GetComponentsInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => attachedObject.GetComponentsInChildren(type, includeInactive);
-        public T GetComponentInParent<T>() => attachedObject.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => attachedObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            attachedObject.SendMessage(methodName, options);
     }
 
     public class Behaviour : Component
@@ -307,30 +208,13 @@ namespace UnityEngine
                 }
             }
         }
-
-        public bool isActiveAndEnabled => enabledState;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
-
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-
-        public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
-
-        public void Invoke(string methodName, float time) => StartCoroutine(Engine.InvokeLater(this, methodName, time, -1f));
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-            StartCoroutine(Engine.InvokeLater(this, methodName, time, repeatRate));
-
-        public void CancelInvoke() => StopAllCoroutines();
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -352,7 +236,6 @@ namespace UnityEngine
         public Transform root => parentTransform is null ? this : parentTransform.root;
         public int childCount => children.Count(c => !c.destroyed);
         public Transform GetChild(int index) => children.Where(c => !c.destroyed).ElementAt(index);
-        public bool hasChanged { get; set; }
 
         public IEnumerator GetEnumerator() => children.Where(c => !c.destroyed).ToList().GetEnumerator();
 
@@ -388,18 +271,6 @@ namespace UnityEngine
             set => localRot = value;
         }
 
-        public Vector3 localScale
-        {
-            get => localScl;
-            set => localScl = value;
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRot.eulerAngles;
-            set => localRot = Quaternion.Euler(value);
-        }
-
         public Vector3 position
         {
             get => parentTransform is null ? localPos : parentTransform.TransformPoint(localPos);
@@ -411,14 +282,6 @@ namespace UnityEngine
             get => parentTransform is null ? localRot : parentTransform.rotation * localRot;
             set => localRot = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
-
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 lossyScale => parentTransform is null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
 
         public Vector3 forward
         {
@@ -444,26 +307,11 @@ namespace UnityEngine
             return new Vector3(Divide(unrotated.x, localScl.x), Divide(unrotated.y, localScl.y), Divide(unrotated.z, localScl.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
-
         public void SetPositionAndRotation(Vector3 newPosition, Quaternion newRotation)
         {
             position = newPosition;
             rotation = newRotation;
         }
-
-        public void Translate(Vector3 translation) => position += translation;
-
-        public void Rotate(Vector3 eulers) => localRot = localRot * Quaternion.Euler(eulers);
-
-        public void Rotate(Vector3 axis, float angle) => localRot = localRot * Quaternion.AngleAxis(angle, axis);
-
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
         public Transform Find(string n)
         {
@@ -475,22 +323,6 @@ namespace UnityEngine
             return current;
         }
 
-        public Transform FindChild(string n) => Find(n);
-
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform t = this; t != null; t = t.parent)
-            {
-                if (ReferenceEquals(t, other))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        public int GetSiblingIndex() => parentTransform is null ? 0 : parentTransform.children.IndexOf(this);
-
         private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
     }
 
@@ -499,55 +331,9 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HeaderAttribute : Attribute
-    {
-        public HeaderAttribute(string header)
-        {
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute
-    {
-        public TooltipAttribute(string tooltip)
-        {
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public RangeAttribute(float min, float max)
-        {
-        }
-    }
-
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DisallowMultipleComponent : Attribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public RequireComponent(Type requiredComponent)
-        {
-        }
-    }
-
-    public enum RuntimeInitializeLoadType
-    {
-        AfterSceneLoad,
-        BeforeSceneLoad,
-        AfterAssembliesLoaded,
-        BeforeSplashScreen,
-        SubsystemRegistration
     }
 
     /// <summary>Marks a static method that the engine calls once when it loads the assembly (EngineHost.RunInitializers).</summary>
@@ -555,10 +341,6 @@ namespace UnityEngine
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeOnLoadMethodAttribute()
-        {
-        }
-
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
         {
         }
     }

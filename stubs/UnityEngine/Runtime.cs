@@ -1,6 +1,6 @@
 /*
- * Plain stand-in for the Unity engine's Time, Input, Application, Screen, Debug, KeyCode and
- * Random, written from the mod's calls. EngineHost advances the clocks and holds the keys.
+ * Plain stand-in for the Unity engine's Time, Input, Application, Screen, Debug and KeyCode,
+ * written from the mod's calls. EngineHost advances the clocks and holds the keys.
  */
 using System;
 using System.Collections.Generic;
@@ -19,12 +19,7 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time;
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDeltaTime;
-        public static float smoothDeltaTime => frameDeltaTime;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
         internal static void Reset()
         {
@@ -60,35 +55,22 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> pressedThisFrame = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> releasedThisFrame = new HashSet<KeyCode>();
         private static readonly HashSet<int> mouseHeld = new HashSet<int>();
 
-        public static Vector3 mousePosition { get; set; }
-        public static bool anyKey => held.Count > 0 || mouseHeld.Count > 0;
-        public static bool anyKeyDown => pressedThisFrame.Count > 0;
-
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => pressedThisFrame.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => releasedThisFrame.Contains(key);
         public static bool GetMouseButton(int button) => mouseHeld.Contains(button);
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
-        public static float GetAxis(string axisName) => 0f;
 
         internal static void Hold(KeyCode key, bool down)
         {
-            if (down && held.Add(key))
+            if (down)
             {
-                pressedThisFrame.Add(key);
+                held.Add(key);
             }
-            else if (!down && held.Remove(key))
+            else
             {
-                releasedThisFrame.Add(key);
+                held.Remove(key);
             }
         }
-
-        internal static void Press(KeyCode key) => pressedThisFrame.Add(key);
 
         internal static void HoldMouse(int button, bool down)
         {
@@ -102,17 +84,9 @@ namespace UnityEngine
             }
         }
 
-        internal static void EndFrame()
-        {
-            pressedThisFrame.Clear();
-            releasedThisFrame.Clear();
-        }
-
         internal static void Reset()
         {
             held.Clear();
-            pressedThisFrame.Clear();
-            releasedThisFrame.Clear();
             mouseHeld.Clear();
         }
     }
@@ -120,11 +94,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying { get; private set; } = true;
-        public static string productName => "Game";
-        public static string version => "1.0";
-        public static string dataPath => Environment.CurrentDirectory;
-        public static string persistentDataPath => Environment.CurrentDirectory;
-        public static int targetFrameRate { get; set; } = -1;
         public static event Action quitting;
 
         public static void Quit()
@@ -155,41 +124,17 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
-        public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f)
-        {
-        }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f)
-        {
-        }
     }
 
-    public static class Random
-    {
-        private static readonly System.Random random = new System.Random(1);
-
-        public static float value => (float)random.NextDouble();
-        public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
-    }
-
+    /// <summary>The keys a player can press or bind; Settings.cfg stores them by name.</summary>
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
         Return = 13,
-        Escape = 27,
         Space = 32,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadEnter = 271,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-        Insert = 277, Home, End, PageUp, PageDown,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0 = 323, Mouse1, Mouse2
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt
     }
 }
