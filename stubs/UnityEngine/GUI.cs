@@ -90,16 +90,9 @@ namespace UnityEngine
         public GUIStyle button = new GUIStyle();
     }
 
+    /// <summary>A layout size hint; the text screen has no layout, so it holds nothing.</summary>
     public sealed class GUILayoutOption
     {
-        internal readonly string Kind;
-        internal readonly float Value;
-
-        internal GUILayoutOption(string kind, float value)
-        {
-            Kind = kind;
-            Value = value;
-        }
     }
 
     public class TextEditor
@@ -319,9 +312,9 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand ? 1f : 0f);
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
 
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Show(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Show(text);
