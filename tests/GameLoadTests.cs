@@ -152,6 +152,10 @@ namespace LongHaulOverhaul.Tests
             Assert.Equal(1f, Store.BrakeForceDistribution[t1]);
             Assert.False(Store.BrakeForceDistribution.ContainsKey(Id(world.Trailer2)));
             Assert.Null(world.Trailer2.GetComponent<TrailerBrakes>());
+
+            world.Truck.ihandbrake = 1f;
+            EngineHost.Run(10);
+            Assert.Equal(3000f, Torque(world.Trailer1));
         });
 
         [Fact]
@@ -213,6 +217,7 @@ namespace LongHaulOverhaul.Tests
             EngineHost.ReleaseKey(ConfigManager.Settings.TrailerBrakeKey);
 
             Drive(world);
+            world.Truck.RB.velocity = new Vector3(0f, 0f, 10f);
             world.Truck.ibrake = 1f;
             ConfigManager.Settings.BrakeForce = 100f;
             EngineHost.Run(10);

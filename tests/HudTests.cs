@@ -139,6 +139,7 @@ namespace LongHaulOverhaul.Tests
         public void CarPanelsFollowBrakingAndShowNotAvailableOnceThePlayerLeaves() => Sandbox.Run(() =>
         {
             GameHost.World world = Drive();
+            world.Truck.RB.velocity = new Vector3(0f, 0f, 10f);
             world.Truck.ithrottle = 0f;
             world.Truck.ibrake = 1f;
             EngineHost.RunSeconds(2.5f);

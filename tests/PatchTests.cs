@@ -133,6 +133,24 @@ namespace LongHaulOverhaul.Tests
         });
 
         [Fact]
+        public void BrakingToAStopTakesReverseAndThrottleRollingBackBrakesInNeutralThenTakesFirst() => Sandbox.Run(() =>
+        {
+            carscript truck = DriveTruck().Truck;
+            Drive(truck, 1f, 0f, 12f);
+            Drive(truck, 0f, 1f, 0f);
+            Assert.Equal(-1, truck.gear);
+            Assert.Equal(0f, truck.brake);
+
+            truck.RB.velocity = new Vector3(0f, 0f, -3f);
+            Drive(truck, 1f, 0f, -3f, 0.04f);
+            Assert.Equal(0, truck.gear);
+            Assert.Equal(1f, truck.brake);
+
+            Drive(truck, 1f, 0f, 0f, 0.02f);
+            Assert.Equal(1, truck.gear);
+        });
+
+        [Fact]
         public void EngineBrakeIsOffUnderThrottleAndRpmIsCapped() => Sandbox.Run(() =>
         {
             GameHost.World world = TestHost.StartGame();

@@ -205,10 +205,18 @@ namespace LongHaulOverhaul.Tests
             wheelgraphicsscript near = world.Trailer1.GetComponentInChildren<wheelgraphicsscript>();
             wheelgraphicsscript far = world.Trailer2.GetComponentInChildren<wheelgraphicsscript>();
             Assert.Same(world.Trailer1.GetComponent<Rigidbody>(), near.T.GetComponent<ConfigurableJoint>().connectedBody);
-            foreach (WheelCollider w in world.Trailer1.GetComponentsInChildren<WheelCollider>()) w.rpm = 60f;
+            WheelCollider[] wheels = world.Trailer1.GetComponentsInChildren<WheelCollider>();
+            foreach (WheelCollider w in wheels) w.rpm = 40f;
+            wheels[0].rpm = 80f;
+            wheels[1].rpm = 80f;
             world.Trailer2.transform.position = new Vector3(0f, 0.5f, -100f);
             EngineHost.RunSeconds(5.5f);
-            Assert.Equal(2f * Mathf.PI, Vector3.Dot(near.T.GetComponent<Rigidbody>().angularVelocity, near.T.right), 3);
+            // Every wheel of the trailer spins at the trailer's average, 60 rpm.
+            foreach (WheelCollider w in wheels)
+            {
+                Transform mesh = w.GetComponent<wheelgraphicsscript>().T;
+                Assert.Equal(2f * Mathf.PI, Vector3.Dot(mesh.GetComponent<Rigidbody>().angularVelocity, mesh.right), 3);
+            }
             Assert.False(near.GetComponent<WheelGraphicsPatch.WheelData>().isGraphicsCulled);
             Assert.True(far.GetComponent<WheelGraphicsPatch.WheelData>().isGraphicsCulled);
 
@@ -216,7 +224,7 @@ namespace LongHaulOverhaul.Tests
             ClickSettings("Performance Optimizations", "Overhauled", "Vanilla");
             Assert.Null(near.T.GetComponent<ConfigurableJoint>());
             Assert.Null(near.T.GetComponent<Rigidbody>());
-            Assert.Equal(0.5f, near.T.position.y, 3);
+            Assert.Equal(0f, Vector3.Distance(near.W.transform.position, near.T.position), 3);
 
             ClickSettings("Performance Optimizations", "Vanilla", "Overhauled");
             Assert.Same(world.Trailer1.GetComponent<Rigidbody>(), near.T.GetComponent<ConfigurableJoint>().connectedBody);

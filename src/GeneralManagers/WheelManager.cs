@@ -891,7 +891,6 @@ namespace LongHaulOverhaul.GeneralManagers
             // and only wheels from the array cached in Awake are rebuilt.
             trailerWheelData.Clear();
             trailerBatchData.Clear();
-            int trailerId = 0;
 
             foreach (wheelgraphicsscript graphics in allWheelGraphics)
             {
@@ -923,7 +922,8 @@ namespace LongHaulOverhaul.GeneralManagers
                 if (trailerRb == null)
                     continue;
 
-                int currentTrailerId = trailerId++;
+                // Wheels are grouped by their trailer's instance ID, as AddTrailerWheels keys them.
+                int currentTrailerId = trailerTransform.gameObject.GetInstanceID();
                 if (!trailerWheelData.ContainsKey(currentTrailerId))
                 {
                     trailerWheelData[currentTrailerId] = new List<WheelData>();

@@ -5,7 +5,7 @@
  * TrailerListDataStore.GlobalTrailerList rebuilds connection data and the ordered tow lists, then
  * updates brakes on trailers left outside every list. Picking up an unknown grip registers new
  * trailers and raises OnNewTrailerAdded. A drop rebuilds the lists, processes trailer scripts and
- * calculates brake distribution, then updates brakes along the affected tow chain.
+ * calculates brake distribution, then updates brakes along every tow chain.
  */
 using System.Collections;
 using UnityEngine;
@@ -283,7 +283,7 @@ namespace LongHaulOverhaul.GripPickup
             {
                 // The rebuild runs in a fixed order: connection data, ordered tow lists, trailer
                 // scripts, then brake distribution. Only after all four does the handler read
-                // OrderedTrailerList to find the chain to update.
+                // OrderedTrailerList to find the chains to update.
                 globalListService.GenerateConnectionData();
                 if (ConfigManager.Settings.EnableInfoLogging == true)
                     DebugLogManager.WriteLog($"[GripPickupMonitorManager] Connection data generated after grip drop for Grip ID {gripId}.", "Info");
@@ -306,8 +306,7 @@ namespace LongHaulOverhaul.GripPickup
                 // Find the trailer belonging to the dropped grip
                 var trailerEntry = TrailerListDataStore.GlobalTrailerList.FirstOrDefault(t => t.Value.Item2 == gripId);
                 // The set holds at most one id, because only the first GlobalTrailerList entry for
-                // the grip is taken. A grip with no entry leaves the set empty, and no brakes are
-                // updated.
+                // the grip is taken. A grip with no entry leaves the set empty.
                 if (trailerEntry.Value != null)
                 {
                     affectedTrailerIds.Add(trailerEntry.Key);
@@ -353,14 +352,19 @@ namespace LongHaulOverhaul.GripPickup
                     }
                 }
                 
+                // The recomputed distribution can change the factor of a trailer in any chain, such
+                // as the one left at the front when the rear trailer is unhooked, so every chain is
+                // updated.
+                affectedTowCarIds.UnionWith(TrailerListDataStore.OrderedTrailerList.Keys);
+
                 if (ConfigManager.Settings.EnableInfoLogging == true)
                 {
                     DebugLogManager.WriteLog($"[GripPickupMonitorManager] Number of OrderedTrailerList entries to update: {affectedTowCarIds.Count}", "Info");
                 }
                 
-                // Every trailer in the chain is updated, not only the dropped one. Example:
+                // Every trailer in each chain is updated, not only the dropped one. Example:
                 // dropping grip 555 of trailer 102 with OrderedTrailerList {7: [101, 102, 103]}
-                // selects tow car 7 and updates brakes on 101, 102 and 103.
+                // updates brakes on 101, 102 and 103.
                 foreach (int towCarId in affectedTowCarIds)
                 {
                     if (TrailerListDataStore.OrderedTrailerList.TryGetValue(towCarId, out var trailerData))

@@ -4,7 +4,8 @@
  * rear lights, the tow hook with its pickup and attach parts, a pallet) and loads a small world
  * from them as the game loads a save: the main script, the player, a truck with an engine,
  * driven wheels and its ground effects (talajnezo with its slide sound), and two trailers
- * Instantiated from the prefabs and hooked one behind the other through their grips.
+ * Instantiated from the prefabs and hooked one behind the other through their grips. Trailers,
+ * wheels and the rim carry the game's object names, which the mod's part whitelist lists.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -31,10 +32,10 @@ public static class GameHost
     public static itemdatabase CreateDatabase()
     {
         var db = new GameObject("itemdatabase").AddComponent<itemdatabase>();
-        db.gbus02Utanfuto = TrailerPrefab("gbus02Utanfuto");
-        db.gbus02UtanfutoFull = TrailerPrefab("gbus02UtanfutoFull");
+        db.gbus02Utanfuto = TrailerPrefab("Bus02Utanfuto");
+        db.gbus02UtanfutoFull = TrailerPrefab("Bus02Utanfuto");
         db.gutanfuto = TrailerPrefab("UtanFuto");
-        db.gutanfutofull = TrailerPrefab("UtanfutoFull");
+        db.gutanfutofull = TrailerPrefab("UtanFuto");
         db.gtowinghook = EngineHost.MakePrefab(new GameObject("TowingHook"));
         db.gtowinghook.AddComponent<pickupable>();
         db.gtowinghook.AddComponent<attachablescript>();
@@ -42,7 +43,7 @@ public static class GameHost
         db.graklap.AddComponent<BoxCollider>();
         db.graklap.AddComponent<Rigidbody>().mass = 25f;
         db.graklap.AddComponent<MeshRenderer>();
-        db.gfelni = EngineHost.MakePrefab(new GameObject("Felni"));
+        db.gfelni = EngineHost.MakePrefab(new GameObject("TireFelni"));
         db.ggumi = EngineHost.MakePrefab(new GameObject("Gumi"));
         itemdatabase.d = db;
         return db;
@@ -68,13 +69,10 @@ public static class GameHost
         grip.AddComponent<attachablescript>();
         joint.connectedBody = gripBody;
 
-        foreach (float x in new[] { -1f, 1f })
-        {
-            foreach (float z in new[] { -2f, -0.8f })
-            {
-                Wheel(trailer, null, new Vector3(x, 0f, z));
-            }
-        }
+        Wheel(trailer, null, "FL", new Vector3(-1f, 0f, -0.8f));
+        Wheel(trailer, null, "FR", new Vector3(1f, 0f, -0.8f));
+        Wheel(trailer, null, "RL", new Vector3(-1f, 0f, -2f));
+        Wheel(trailer, null, "RR", new Vector3(1f, 0f, -2f));
         Lights(trailer);
         Child(trailer, "mountStuff", new Vector3(0f, 1f, 0f)).AddComponent<mountStuff>();
         return trailer;
@@ -88,12 +86,16 @@ public static class GameHost
         return child;
     }
 
-    private static WheelCollider Wheel(GameObject body, carscript car, Vector3 localPosition)
+    /// <summary>
+    /// A wheel at a corner (FL, FR, RL, RR) named as the game's trailer wheels are: the collider
+    /// on "FL (1)" and the mesh "TFLROT (1)", both children of the body at the wheel's place.
+    /// </summary>
+    private static WheelCollider Wheel(GameObject body, carscript car, string corner, Vector3 localPosition)
     {
-        GameObject wheel = Child(body, "Wheel", localPosition);
+        GameObject wheel = Child(body, corner + " (1)", localPosition);
         WheelCollider collider = wheel.AddComponent<WheelCollider>();
         collider.radius = 0.5f;
-        GameObject mesh = Child(wheel, "WheelMesh", Vector3.zero);
+        GameObject mesh = Child(body, "T" + corner + "ROT (1)", localPosition);
         mesh.AddComponent<MeshRenderer>();
         wheelgraphicsscript graphics = wheel.AddComponent<wheelgraphicsscript>();
         graphics.W = collider;
@@ -141,10 +143,10 @@ public static class GameHost
         carscript car = truck.AddComponent<carscript>();
         car.RB = truckBody;
         car.Engine = Child(truck, "Engine", new Vector3(0f, 1f, 3f)).AddComponent<enginescript>();
-        car.WHBrakeOnly.Add(Wheel(truck, car, new Vector3(-1f, 0f, 3f)));
-        car.WHBrakeOnly.Add(Wheel(truck, car, new Vector3(1f, 0f, 3f)));
-        car.WHDriven.Add(Wheel(truck, car, new Vector3(-1f, 0f, -2.5f)));
-        car.WHDriven.Add(Wheel(truck, car, new Vector3(1f, 0f, -2.5f)));
+        car.WHBrakeOnly.Add(Wheel(truck, car, "FL", new Vector3(-1f, 0f, 3f)));
+        car.WHBrakeOnly.Add(Wheel(truck, car, "FR", new Vector3(1f, 0f, 3f)));
+        car.WHDriven.Add(Wheel(truck, car, "RL", new Vector3(-1f, 0f, -2.5f)));
+        car.WHDriven.Add(Wheel(truck, car, "RR", new Vector3(1f, 0f, -2.5f)));
         Lights(truck);
         talajnezo ground = Child(truck, "dust", Vector3.zero).AddComponent<talajnezo>();
         ground.SlideSource = Child(ground.gameObject, "slideSource", Vector3.zero).AddComponent<AudioSource>();

@@ -2,9 +2,10 @@
  * Plain stand-in for the game's carscript class, written from the mod's calls (src/ reads and
  * writes these fields, patches AutoShift, SetWheel and Update, and reaches the private fields
  * below by name through Harmony's AccessTools). No vehicle physics: Update copies the pedal
- * inputs to the outputs, runs AutoShift when the gearbox is automatic, holds the engine at the
- * speed the wheels turn it in gear, and hands the engine's torque and the brakes to the driven
- * wheels through SetWheel.
+ * inputs to the outputs, runs AutoShift when the gearbox is automatic and the car is being driven
+ * (the mod keeps the gearbox state of one car, the driven one), holds the engine at the speed the
+ * wheels turn it in gear, and hands the engine's torque and the brakes to the driven wheels
+ * through SetWheel.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -110,7 +111,7 @@ public class carscript : MonoBehaviour
         }
         iignitionDown = false;
 
-        if (IsAutoShift())
+        if (IsAutoShift() && driving)
         {
             AutoShift();
         }
@@ -156,8 +157,8 @@ public class carscript : MonoBehaviour
     }
 
     /// <summary>
-    /// The game's gearbox step: into first on throttle, then up and down between
-    /// autoShiftMinRpm and autoShiftMaxRpm.
+    /// The game's gearbox step: into first on throttle, into reverse with the brake held at a
+    /// standstill (2 km/h or less), then up and down between autoShiftMinRpm and autoShiftMaxRpm.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AutoShift()
@@ -166,6 +167,10 @@ public class carscript : MonoBehaviour
         if (throttle > 0f && gear < 1)
         {
             ShiftTo(1, false, false);
+        }
+        else if (ibrake > 0f && Mathf.Abs(speed) <= 2f && hasReverse)
+        {
+            ShiftTo(-1, false, false);
         }
         else if (Engine != null && gear >= 1)
         {
