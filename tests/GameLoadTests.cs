@@ -152,6 +152,7 @@ namespace LongHaulOverhaul.Tests
             Assert.Equal(1f, Store.BrakeForceDistribution[t1]);
             Assert.False(Store.BrakeForceDistribution.ContainsKey(Id(world.Trailer2)));
             Assert.Null(world.Trailer2.GetComponent<TrailerBrakes>());
+            Assert.Null(world.Trailer2.GetComponent<TrailerFrictionFix>());
 
             world.Truck.ihandbrake = 1f;
             EngineHost.Run(10);

@@ -61,18 +61,21 @@ namespace LongHaulOverhaul.Tests
         [Fact]
         public void GearMapOrdersForwardGearsByRatioWhateverTheArrayOrder() => Sandbox.Run(() =>
         {
-            GameHost.World world = TestHost.StartGame();
-            carscript truck = world.Truck;
-            // Physical gears -1 to 5 with ratios -4.5, 0, 1, 3.2, 5, 2.1, 1.4.
+            GameHost.World world = DriveTruck();
+            // A second truck with physical gears -1 to 5 with ratios -4.5, 0, 1, 3.2, 5, 2.1, 1.4,
+            // entered with its engine running while manual is forced, past the entered-car event.
+            carscript truck = Object.Instantiate(world.Truck, new Vector3(10f, 0.5f, 0f), Quaternion.identity);
             var gears = new List<carscript.gearc>();
             foreach (float ratio in new[] { -4.5f, 0f, 1f, 3.2f, 5f, 2.1f, 1.4f })
             {
                 gears.Add(new carscript.gearc { ratio = ratio });
             }
             typeof(carscript).GetField("gears", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(truck, gears.ToArray());
+            settingsscript.s.S.BForceManual = true;
+            GameHost.ExitCar();
             GameHost.EnterCar(truck);
-            truck.Engine.running = true;
-            EngineHost.Run(3);
+            EngineHost.RunSeconds(2.5f);
+            settingsscript.s.S.BForceManual = false;
 
             Drive(truck, 1f, 0f, 0f, 0.04f);
             Assert.Equal(3, truck.gear);

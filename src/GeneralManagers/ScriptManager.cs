@@ -587,6 +587,16 @@ namespace LongHaulOverhaul.GeneralManagers
                         DebugLogManager.WriteLog($"[ScriptManager] VelocityFix script removed from trailer ID: {trailerId}.", "Info");
                     }
                 }
+
+                // Remove TrailerFrictionFix
+                if (trailer.GetComponent<TrailerFrictionFix>() != null)
+                {
+                    UnityEngine.Object.Destroy(trailer.GetComponent<TrailerFrictionFix>());
+                    if (ConfigManager.Settings.EnableInfoLogging)
+                    {
+                        DebugLogManager.WriteLog($"[ScriptManager] TrailerFrictionFix script removed from trailer ID: {trailerId}.", "Info");
+                    }
+                }
             }
             catch (Exception ex)
             {

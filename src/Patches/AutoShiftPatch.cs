@@ -125,8 +125,8 @@ namespace LongHaulOverhaul.Patches
         private static readonly int maxRapidShifts = 10;
 
         /// <summary>
-        /// Car the gear map and torque data were last built for; also overwritten by the
-        /// player-entered-car handler.
+        /// Car the gear map and torque data were last built for; cleared by the player-entered-car
+        /// handler, so the car entered is rebuilt for even with its engine already running.
         /// </summary>
         private static carscript lastPlayerCar = null;
 
@@ -202,13 +202,13 @@ namespace LongHaulOverhaul.Patches
             new Dictionary<enginescript, (float, float, float)>();
 
         /// <summary>
-        /// Unity calls this once at load; the handler stores whichever car the entered-car event
-        /// passes.
+        /// Unity calls this once at load; the handler forgets the last car on every entered-car
+        /// event, so the next Postfix rebuilds the gear map for the car entered.
         /// </summary>
         [RuntimeInitializeOnLoadMethod]
         private static void Initialize()
         {
-            PlayerCarMonitor.OnPlayerEnteredCar += sc => lastPlayerCar = sc;
+            PlayerCarMonitor.OnPlayerEnteredCar += sc => lastPlayerCar = null;
         }
 
         /// <summary>
