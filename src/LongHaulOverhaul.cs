@@ -430,7 +430,12 @@ namespace LongHaulOverhaul
                 DebugLogManager.WriteLog("TrailerBrakeManager instantiated and initialized.", "Info");
             }
 
-            // Instantiate WheelManager
+            // Instantiate WheelManager, replacing one left by an earlier load, which holds that
+            // load's wheels. The other two managers keep their first instance themselves.
+            foreach (WheelManager oldWheelManager in UnityEngine.Object.FindObjectsOfType<WheelManager>())
+            {
+                UnityEngine.Object.Destroy(oldWheelManager.gameObject);
+            }
             GameObject wheelManagerObject = new GameObject("WheelManager");
             UnityEngine.Object.DontDestroyOnLoad(wheelManagerObject);
             wheelManagerObject.AddComponent<WheelManager>();

@@ -4,6 +4,7 @@
  * and the settings screen.
  */
 using System.IO;
+using LongHaulOverhaul.GeneralManagers;
 using LongHaulOverhaul.Patches;
 using TLDLoader;
 using UnityEngine;
@@ -229,6 +230,19 @@ namespace LongHaulOverhaul.Tests
             ClickSettings("Performance Optimizations", "Vanilla", "Overhauled");
             Assert.Same(world.Trailer1.GetComponent<Rigidbody>(), near.T.GetComponent<ConfigurableJoint>().connectedBody);
             Assert.Empty(EngineHost.Exceptions);
+
+            // A save loaded again: the world is replaced and one wheel manager joins its wheels.
+            foreach (GameObject old in new[] { world.Main.gameObject, world.Player.gameObject, world.Truck.gameObject, world.Trailer1, world.Trailer2, world.Grip1, world.Grip2 })
+            {
+                Object.Destroy(old);
+            }
+            EngineHost.Step();
+            world = GameHost.LoadWorld();
+            ModLoader.GameLoad();
+            EngineHost.Run(3);
+            Assert.Single(Object.FindObjectsOfType<WheelManager>());
+            near = world.Trailer1.GetComponentInChildren<wheelgraphicsscript>();
+            Assert.Same(world.Trailer1.GetComponent<Rigidbody>(), near.T.GetComponent<ConfigurableJoint>().connectedBody);
         });
 
         [Fact]

@@ -13,6 +13,11 @@ namespace LongHaulOverhaul.Config
     public class ConfigVersionPopup : MonoBehaviour
     {
         private Rect popupRect;
+        /// <summary>
+        /// The box style and its texture are made on the first GUI event and kept, not made anew
+        /// on every event.
+        /// </summary>
+        private GUIStyle solidStyle;
 
         private void Awake()
         {
@@ -35,7 +40,7 @@ namespace LongHaulOverhaul.Config
                 // BeginGroup makes the child rects relative to popupRect. The buttons at y 120 and
                 // 160, each 30 high, end at 190, inside the 200-high box.
                 GUI.BeginGroup(popupRect);
-                GUI.Box(new Rect(0, 0, popupRect.width, popupRect.height), "", CreateSolidStyle(new Color(0.2f, 0.2f, 0.2f, 0.9f)));
+                GUI.Box(new Rect(0, 0, popupRect.width, popupRect.height), "", solidStyle ??= CreateSolidStyle(new Color(0.2f, 0.2f, 0.2f, 0.9f)));
                 GUI.Label(new Rect(10, 10, popupRect.width - 20, 20), "LongHaulOverhaul Config Mismatch", CreateTextStyle());
                 GUI.Label(new Rect(10, 40, popupRect.width - 20, 20), $"Loaded version: {ConfigManager.Settings.ConfigVersion}", CreateTextStyle());
                 GUI.Label(new Rect(10, 60, popupRect.width - 20, 20), $"Expected version: {ConfigSettings.CurrentConfigVersion}", CreateTextStyle());

@@ -12,6 +12,11 @@ namespace LongHaulOverhaul.Config
     public class OldModWarningPopup : MonoBehaviour
     {
         private Rect popupRect;
+        /// <summary>
+        /// The box style and its texture are made on the first GUI event and kept, not made anew
+        /// on every event.
+        /// </summary>
+        private GUIStyle solidStyle;
 
         private void Awake()
         {
@@ -41,7 +46,7 @@ namespace LongHaulOverhaul.Config
                     DebugLogManager.WriteLog("Showing old mod warning popup.", "Verbose");
                 }
                 GUI.BeginGroup(popupRect);
-                GUI.Box(new Rect(0, 0, popupRect.width, popupRect.height), "", CreateSolidStyle(new Color(0.2f, 0.2f, 0.2f, 0.9f)));
+                GUI.Box(new Rect(0, 0, popupRect.width, popupRect.height), "", solidStyle ??= CreateSolidStyle(new Color(0.2f, 0.2f, 0.2f, 0.9f)));
                 GUI.Label(new Rect(10, 10, popupRect.width - 20, 20), "Old Mod Version Detected", CreateTextStyle());
                 // The 80-high label, together with the wordWrap set in CreateTextStyle, lets this
                 // long message wrap over several lines. The version popup's text style lacks

@@ -29,10 +29,11 @@ namespace LongHaulOverhaul.GeneralManagers
         /// </summary>
         public static void Initialize()
         {
-            // Subscribe to player enter and exit events from PlayerCarMonitor
+            // Subscribe to player enter and exit events from PlayerCarMonitor; removing first keeps
+            // one subscription each when a later load calls Initialize again.
+            PlayerCarMonitor.OnPlayerEnteredCar -= HandlePlayerEnteredCar;
             PlayerCarMonitor.OnPlayerEnteredCar += HandlePlayerEnteredCar;
-            // Nothing here unsubscribes, so calling Initialize twice makes each handler run twice
-            // per event. The GetComponent checks still keep that from adding duplicate components.
+            PlayerCarMonitor.OnPlayerExitedCar -= HandlePlayerExitedCar;
             PlayerCarMonitor.OnPlayerExitedCar += HandlePlayerExitedCar;
 
             if (ConfigManager.Settings.EnableInfoLogging)

@@ -37,7 +37,10 @@ namespace LongHaulOverhaul.Utility
             }
         }
 
-        public static void StartGlobalCoroutine(IEnumerator coroutine)
+        /// <summary>
+        /// Returns the started coroutine, which StopGlobalCoroutine takes to stop it.
+        /// </summary>
+        public static Coroutine StartGlobalCoroutine(IEnumerator coroutine)
         {
             try
             {
@@ -46,7 +49,7 @@ namespace LongHaulOverhaul.Utility
                     DebugLogManager.WriteLog("[CoroutineRunner] Starting global coroutine.", "Debug");
                 }
                 // Reading Instance here is what creates the runner on first use.
-                Instance.StartCoroutine(coroutine);
+                return Instance.StartCoroutine(coroutine);
             }
             catch (Exception ex)
             {
