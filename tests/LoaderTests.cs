@@ -3,6 +3,7 @@
  * filing on quit, the settings screen, the log viewer, the two popups and Harmony patching.
  */
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -189,6 +190,13 @@ namespace LongHaulOverhaul.Tests
             Assert.Contains("BrakeForce=1.50", cfg);
             Assert.Contains("TrailerBrakeKey=B", cfg);
             Assert.Contains("EnableTrailerBrakes=False", changes);
+
+            // Under a culture that writes a decimal comma, the box's own text is taken as written.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            EngineHost.Type("InputBox_BrakeForce", "2,5");
+            EngineHost.PressKey(KeyCode.Return);
+            EngineHost.Run(1);
+            Assert.Equal(2.5f, ConfigManager.Settings.BrakeForce);
         });
 
         [Fact]

@@ -60,6 +60,11 @@ namespace LongHaulOverhaul.GeneralManagers
         private static readonly List<string> warningCache = new List<string>();
         private static readonly System.Timers.Timer warningFlushTimer = new System.Timers.Timer(10000);
         private static int skippedWarningLogs = 0;
+        /// <summary>
+        /// Taken around every write, rotation and merge of the log files, since the timers flush
+        /// on thread-pool threads while the main thread writes to the same files.
+        /// </summary>
+        private static readonly object fileLock = new object();
 
         /// <summary>
         /// Once true, EnsureLogFileExists stops checking the disk; each merge sets it back to false
@@ -153,8 +158,11 @@ namespace LongHaulOverhaul.GeneralManagers
                     // line can be stamped up to ten seconds late and land after direct entries
                     // written in between.
                     string logEntry = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | Verbose   | {msg}";
-                    EnsureLogFileExists();
-                    File.AppendAllText(latestLogPath, logEntry + Environment.NewLine);
+                    lock (fileLock)
+                    {
+                        EnsureLogFileExists();
+                        File.AppendAllText(latestLogPath, logEntry + Environment.NewLine);
+                    }
                     Debug.Log($"[DebugLogManager] {logEntry}");
                 }
                 catch (Exception ex)
@@ -192,8 +200,11 @@ namespace LongHaulOverhaul.GeneralManagers
                 try
                 {
                     string logEntry = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | Warning   | {msg}";
-                    EnsureLogFileExists();
-                    File.AppendAllText(latestLogPath, logEntry + Environment.NewLine);
+                    lock (fileLock)
+                    {
+                        EnsureLogFileExists();
+                        File.AppendAllText(latestLogPath, logEntry + Environment.NewLine);
+                    }
                     Debug.LogWarning($"[DebugLogManager] {logEntry}");
                 }
                 catch (Exception ex)
@@ -345,10 +356,9 @@ namespace LongHaulOverhaul.GeneralManagers
             {
                 lock (verboseCache)
                 {
-                    // The duplicate check is a substring match within the current flush window.
-                    // With "Speed 120" cached, "Speed 12" is dropped too, and the same message is
-                    // accepted again after the next flush.
-                    if (verboseCache.Any(cachedLog => cachedLog.Contains(message)))
+                    // The duplicate check is an exact match within the current flush window, so
+                    // the same message is accepted again after the next flush.
+                    if (verboseCache.Contains(message))
                     {
                         skippedVerboseLogs++;
                         return;
@@ -365,7 +375,7 @@ namespace LongHaulOverhaul.GeneralManagers
             {
                 lock (warningCache)
                 {
-                    if (warningCache.Any(cachedLog => cachedLog.Contains(message)))
+                    if (warningCache.Contains(message))
                     {
                         skippedWarningLogs++;
                         return;
@@ -386,14 +396,17 @@ namespace LongHaulOverhaul.GeneralManagers
 
             try
             {
-                EnsureLogFileExists();
-                // The size is checked before appending, so a file at exactly 5,242,880 bytes is
-                // rotated first, and the new entry starts the fresh latest.log.
-                if (new FileInfo(latestLogPath).Length >= maxLogSize)
+                lock (fileLock)
                 {
-                    RotateLogFile();
+                    EnsureLogFileExists();
+                    // The size is checked before appending, so a file at exactly 5,242,880 bytes is
+                    // rotated first, and the new entry starts the fresh latest.log.
+                    if (new FileInfo(latestLogPath).Length >= maxLogSize)
+                    {
+                        RotateLogFile();
+                    }
+                    File.AppendAllText(latestLogPath, logEntry + Environment.NewLine);
                 }
-                File.AppendAllText(latestLogPath, logEntry + Environment.NewLine);
             }
             catch (Exception ex)
             {
@@ -418,14 +431,17 @@ namespace LongHaulOverhaul.GeneralManagers
                 // cached lines reach the file before the marker.
                 FlushWarningLogs(null, null);
 
-                // Mark with END_OF_LOG_SESSION
-                EnsureLogFileExists();
-                // The marker is written before merging, so if the merge below fails and latest.log
-                // stays behind, the next start still treats the session as a clean shutdown.
-                File.AppendAllText(latestLogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | Info       | {latestFileMarker}{Environment.NewLine}");
+                lock (fileLock)
+                {
+                    // Mark with END_OF_LOG_SESSION
+                    EnsureLogFileExists();
+                    // The marker is written before merging, so if the merge below fails and latest.log
+                    // stays behind, the next start still treats the session as a clean shutdown.
+                    File.AppendAllText(latestLogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | Info       | {latestFileMarker}{Environment.NewLine}");
 
-                // Merge session logs, save to error or previous
-                MergeAndSaveLogs();
+                    // Merge session logs, save to error or previous
+                    MergeAndSaveLogs();
+                }
             }
             catch (Exception ex)
             {
@@ -664,15 +680,18 @@ namespace LongHaulOverhaul.GeneralManagers
                 // Each invalid file-name character becomes an underscore: splitting "run:1" on ':'
                 // and joining with "_" gives "run_1".
                 string sanitizedLogName = string.Join("_", logName.Split(Path.GetInvalidFileNameChars()));
-                // Rotation moves latest.log into a numbered segment and leaves an empty
-                // latest.log, which the merge then moves as one more, empty, segment.
-                RotateLogFile();
-                MergeAndSaveManualLog(sanitizedLogName);
+                lock (fileLock)
+                {
+                    // Rotation moves latest.log into a numbered segment and leaves an empty
+                    // latest.log, which the merge then moves as one more, empty, segment.
+                    RotateLogFile();
+                    MergeAndSaveManualLog(sanitizedLogName);
 
-                // Restores an empty latest.log for further writes; fileCreated is false, but
-                // EnsureLogFileExists will find the file and skip recreating it.
-                File.WriteAllText(latestLogPath, string.Empty);
-                fileCreated = false;
+                    // Restores an empty latest.log for further writes; fileCreated is false, but
+                    // EnsureLogFileExists will find the file and skip recreating it.
+                    File.WriteAllText(latestLogPath, string.Empty);
+                    fileCreated = false;
+                }
             }
             catch (Exception ex)
             {

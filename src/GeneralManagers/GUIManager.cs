@@ -13,6 +13,7 @@
 using LongHaulOverhaul.Config;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -641,15 +642,18 @@ namespace LongHaulOverhaul.GeneralManagers
 
                 string filtered = "";
                 int digitsBeforeCursor = 0;
+                // The text is written and parsed with the current culture's separator, which may
+                // be a comma.
+                char separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
 
-                // Only digits and the first '.' are kept. For example, "1a2.3.4" becomes "12.34",
-                // and a minus sign is removed, so negative values cannot be typed.
+                // Only digits and the first decimal separator are kept. For example, "1a2.3.4"
+                // becomes "12.34", and a minus sign is removed, so negative values cannot be typed.
                 for (int i = 0; i < newInputValue.Length; i++)
                 {
                     char c = newInputValue[i];
-                    if (char.IsDigit(c) || c == '.')
+                    if (char.IsDigit(c) || c == separator)
                     {
-                        if (c == '.' && filtered.Contains(".")) continue;
+                        if (c == separator && filtered.IndexOf(separator) >= 0) continue;
                         filtered += c;
                     }
                 }
