@@ -221,11 +221,23 @@ namespace LongHaulOverhaul.Tests
             Assert.False(near.GetComponent<WheelGraphicsPatch.WheelData>().isGraphicsCulled);
             Assert.True(far.GetComponent<WheelGraphicsPatch.WheelData>().isGraphicsCulled);
 
+            // A new trailer with a wheel under an inner child: the joint holds it where it sits.
+            GameObject t3 = Object.Instantiate(itemdatabase.d.gutanfuto, new Vector3(0f, 0.5f, -27f), Quaternion.identity);
+            Transform axle = new GameObject("Axle").transform;
+            axle.SetParent(t3.transform, false);
+            axle.localPosition = new Vector3(0f, 0.2f, 1f);
+            wheelgraphicsscript inner = t3.GetComponentInChildren<wheelgraphicsscript>();
+            inner.T.SetParent(axle, true);
+            mainscript.M.player.pickedUp = t3.GetComponent<ConfigurableJoint>().connectedBody.GetComponent<pickupable>();
+            EngineHost.RunSeconds(0.5f);
+            Assert.Equal(t3.transform.InverseTransformPoint(inner.T.position).z, inner.T.GetComponent<ConfigurableJoint>().connectedAnchor.z, 3);
+
             near.T.position += Vector3.up * 0.3f;
             ClickSettings("Performance Optimizations", "Overhauled", "Vanilla");
             Assert.Null(near.T.GetComponent<ConfigurableJoint>());
             Assert.Null(near.T.GetComponent<Rigidbody>());
             Assert.Equal(0f, Vector3.Distance(near.W.transform.position, near.T.position), 3);
+            Assert.Equal(0f, Vector3.Distance(inner.W.transform.position, inner.T.position), 3);
 
             ClickSettings("Performance Optimizations", "Vanilla", "Overhauled");
             Assert.Same(world.Trailer1.GetComponent<Rigidbody>(), near.T.GetComponent<ConfigurableJoint>().connectedBody);

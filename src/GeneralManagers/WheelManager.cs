@@ -352,6 +352,9 @@ namespace LongHaulOverhaul.GeneralManagers
                 // becomes its base from now on.
                 initialLocalPositions[wheelTransform] = initialLocalPosition;
                 wheelTransform.position = wheelTransform.parent.TransformPoint(initialLocalPosition); // Snap to initial to avoid random drops
+                // The joint and WheelData read the position in the trailer body's space, which is
+                // not the parent's when the wheel sits under an inner child.
+                initialLocalPosition = trailerTransform.InverseTransformPoint(wheelTransform.position);
 
                 // Set up kinematic rigidbody on wheel for joint connection
                 Rigidbody rb = wheelTransform.GetComponent<Rigidbody>();
@@ -939,6 +942,8 @@ namespace LongHaulOverhaul.GeneralManagers
                     initialLocalPosition = wheelTransform.parent.InverseTransformPoint(wheelTransform.position);
                 }
                 wheelTransform.position = wheelTransform.parent.TransformPoint(initialLocalPosition); // Snap to initial
+                // As in AddTrailerWheels, the joint reads the position in the trailer body's space.
+                initialLocalPosition = trailerTransform.InverseTransformPoint(wheelTransform.position);
 
                 // Set up kinematic rigidbody
                 Rigidbody rb = wheelTransform.GetComponent<Rigidbody>();
@@ -1265,8 +1270,8 @@ namespace LongHaulOverhaul.GeneralManagers
             public Rigidbody trailerRb;
             public int trailerId;
             /// <summary>
-            /// Base position in parent space; every target anchor keeps its x and z and replaces
-            /// only y.
+            /// Base position in the trailer body's space; every target anchor keeps its x and z
+            /// and replaces only y.
             /// </summary>
             public Vector3 initialLocalPosition;
             /// <summary>
