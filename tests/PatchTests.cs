@@ -56,6 +56,12 @@ namespace LongHaulOverhaul.Tests
 
             Drive(truck, 1f, 0f, 15f);
             Assert.Equal(3, truck.gear);
+
+            // A boost with the dynamic torque curve off starts no test, so first gear isn't forced.
+            ConfigManager.Settings.EnableDynamicTorqueCurve = false;
+            truck.Engine.actualFuel = 1.2f;
+            Drive(truck, 1f, 0f, 15f, 0.5f);
+            Assert.Equal(3, truck.gear);
         });
 
         [Fact]

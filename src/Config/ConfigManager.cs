@@ -253,8 +253,9 @@ namespace LongHaulOverhaul.Config
                 foreach (var line in lines)
                 {
                     if (string.IsNullOrWhiteSpace(line) || !line.Contains("=")) continue;
-                    // For "Speed = 1.50" the key is "Speed" and the value is "1.50" once trimmed.
-                    var parts = line.Split('=');
+                    // For "Speed = 1.50" the key is "Speed" and the value is "1.50" once trimmed;
+                    // the value keeps any further equals signs.
+                    var parts = line.Split(new[] { '=' }, 2);
                     if (parts.Length < 2) continue;
                     var key = parts[0].Trim();
                     var value = parts[1].Trim();

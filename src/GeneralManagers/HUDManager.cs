@@ -538,6 +538,8 @@ namespace LongHaulOverhaul.GeneralManagers
                 GUILayout.Label($"Nearby Trailers: {cachedNearbyTrailers.Count}", labelStyle);
                 foreach (GameObject trailer in cachedNearbyTrailers)
                 {
+                    // A trailer destroyed since the snapshot is skipped, so the group still closes.
+                    if (trailer == null) continue;
                     tosaveitemscript trailerSaveScript = trailer.GetComponent<tosaveitemscript>();
                     // The save ID shows -1 when the trailer has no tosaveitemscript component.
                     int trailerId = trailerSaveScript != null ? trailerSaveScript.idInSave : -1;

@@ -1175,13 +1175,14 @@ namespace LongHaulOverhaul.Patches
             float rawTorqueOutput = OutputRef.Invoke(Engine);
             float actualTorqueOutput = ActualOutputRef.Invoke(Engine);
 
-            // The boost test starts when actual output exceeds raw output by more than 5 percent,
-            // and while active first gear is forced. At 105 percent of maxRpm first gear is
+            // With the dynamic curve option on, which records what the test measures, the boost
+            // test starts when actual output exceeds raw output by more than 5 percent, and while
+            // active first gear is forced. At 105 percent of maxRpm first gear is
             // released and recording goes on for 60 more seconds, after which the curve is
             // smoothed a last time and the test does not restart until reset.
             if (!turboTestComplete)
             {
-                if (actualTorqueOutput > rawTorqueOutput * 1.05f && turboTestStartTime < 0f && rawTorqueOutput > 0f)
+                if (ConfigManager.Settings.EnableDynamicTorqueCurve && actualTorqueOutput > rawTorqueOutput * 1.05f && turboTestStartTime < 0f && rawTorqueOutput > 0f)
                 {
                     turboTestActive = true;
                     turboTestStartTime = currentTime;
