@@ -172,6 +172,8 @@ namespace LongHaulOverhaul.Tests
         {
             var world = TestHost.StartGame();
             GameObject box = LoadOntoTrailer(world.Trailer1);
+            GameObject fixedBox = LoadOntoTrailer(world.Trailer1);
+            fixedBox.GetComponent<Rigidbody>().isKinematic = true;
             GameHost.EnterCar(world.Truck);
             EngineHost.RunSeconds(3f);
             Assert.True(box.GetComponent<Rigidbody>().isKinematic);
@@ -182,6 +184,25 @@ namespace LongHaulOverhaul.Tests
             Leave();
             Assert.False(box.GetComponent<Rigidbody>().isKinematic);
             Assert.True(box.GetComponent<Collider>().enabled);
+            Assert.True(box.GetComponent<MonoBehaviour>().enabled);
+            Assert.True(fixedBox.GetComponent<Rigidbody>().isKinematic);
+
+            // Switches turned off while driving: leaving still wakes what they froze.
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(3f);
+            ClickSettings("Performance Optimizations", "Disable Trailer Item Rigidbodies (Driving): ON", "Disable Trailer Item Scripts (Driving): ON");
+            Leave();
+            Assert.False(box.GetComponent<Rigidbody>().isKinematic);
+            Assert.True(box.GetComponent<MonoBehaviour>().enabled);
+
+            // Colliders switched on while scripts are already off keep the scripts' first state.
+            ClickSettings("Performance Optimizations", "Disable Trailer Item Scripts (Driving): OFF", "Disable Trailer Item Colliders (Driving): ON");
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(3f);
+            Assert.False(box.GetComponent<MonoBehaviour>().enabled);
+            ClickSettings("Performance Optimizations", "Disable Trailer Item Colliders (Driving): OFF");
+            Assert.False(box.GetComponent<Collider>().enabled);
+            Leave();
             Assert.True(box.GetComponent<MonoBehaviour>().enabled);
         });
 

@@ -23,12 +23,14 @@ namespace LongHaulOverhaul.VehicleScripts
     public class ItemOnTrailerOptimizer : MonoBehaviour
     {
         /// <summary>
-        /// Saved state of one object from before optimization. ColliderStates and ScriptStates are
-        /// positional: entry i belongs to the i-th component GetComponents returned at save time,
-        /// so RestoreObject relies on the same component order.
+        /// Saved state of one object from before optimization. RigidbodyChanged marks a body this
+        /// optimizer made kinematic, the only kind RestoreObject writes back. ColliderStates and
+        /// ScriptStates are positional: entry i belongs to the i-th component GetComponents
+        /// returned at save time, so RestoreObject relies on the same component order.
         /// </summary>
         private class OptimizationState
         {
+            public bool RigidbodyChanged;
             public bool WasRigidbodyKinematic;
             public List<bool> ColliderStates;
             public List<bool> ScriptStates;
@@ -198,7 +200,8 @@ namespace LongHaulOverhaul.VehicleScripts
                 if (isPlayerInCar)
                 {
                     // isStabilized is refreshed only further down, so this call sees the value
-                    // left by earlier events, and on a first start it does not optimize yet.
+                    // left by earlier events, and on a first start it does not optimize yet; the
+                    // check after the config block does.
                     OnPlayerEnteredCar(PlayerCarMonitor.CurrentPlayerCar);
                 }
                 else
@@ -218,6 +221,13 @@ namespace LongHaulOverhaul.VehicleScripts
                 // it records a new snapshot, decides about colliders again, and then optimizes or
                 // restores as a whole.
                 OnSettingChanged("", null);
+            }
+
+            // A load that settled before this instance heard the stabilized event is optimized
+            // here, as that event would have done.
+            if (isPlayerInCar && !isOptimized)
+            {
+                OnPlayerEnteredCar(PlayerCarMonitor.CurrentPlayerCar);
             }
 
             // Restore if not optimal and conditions are met
@@ -483,6 +493,7 @@ namespace LongHaulOverhaul.VehicleScripts
             objectStates.Clear();
             isOptimized = false;
             deferredRestore = false;
+            deferredOptimize = false;
 
             if (ConfigManager.Settings.EnableVerboseLogging)
             {
@@ -563,7 +574,6 @@ namespace LongHaulOverhaul.VehicleScripts
             // Reuses an existing entry, so a later pass such as OptimizeColliders after Optimize
             // adds to the same saved state.
             OptimizationState state = objectStates.ContainsKey(obj) ? objectStates[obj] : new OptimizationState();
-            bool rigidbodyChanged = false;
 
             if (ConfigManager.Settings.OptimizeTrailerRigidbodies)
             {
@@ -575,7 +585,7 @@ namespace LongHaulOverhaul.VehicleScripts
                     // makes it dynamic again.
                     state.WasRigidbodyKinematic = rb.isKinematic;
                     rb.isKinematic = true;
-                    rigidbodyChanged = true;
+                    state.RigidbodyChanged = true;
                     if (ConfigManager.Settings.EnableVerboseLogging)
                     {
                         DebugLogManager.WriteLog($"[ItemOnTrailerOptimizer] Set {obj.name} Rigidbody to kinematic", "Verbose");
@@ -604,7 +614,9 @@ namespace LongHaulOverhaul.VehicleScripts
                 }
             }
 
-            if (ConfigManager.Settings.OptimizeTrailerScripts)
+            // Scripts already saved by an earlier pass keep their first flags, since they are
+            // disabled by now.
+            if (ConfigManager.Settings.OptimizeTrailerScripts && state.ScriptStates == null)
             {
                 MonoBehaviour[] scripts = obj.GetComponents<MonoBehaviour>();
                 if (scripts.Length > 0)
@@ -632,7 +644,7 @@ namespace LongHaulOverhaul.VehicleScripts
 
             // An entry is stored when the body was switched or any state list was created, even an
             // empty one, so Restore will visit the object.
-            if (rigidbodyChanged || state.WasRigidbodyKinematic || state.ColliderStates != null || state.ScriptStates != null)
+            if (state.RigidbodyChanged || state.ColliderStates != null || state.ScriptStates != null)
             {
                 objectStates[obj] = state;
             }
@@ -642,9 +654,9 @@ namespace LongHaulOverhaul.VehicleScripts
         {
             if (obj == null) return;
 
-            // Applied only while the rigidbody setting is on at restore time, and to whatever body
-            // the object has then.
-            if (ConfigManager.Settings.OptimizeTrailerRigidbodies)
+            // Applied only to a body that OptimizeObject made kinematic, whatever the setting says
+            // now, and to whatever body the object has then.
+            if (state.RigidbodyChanged)
             {
                 Rigidbody rb = obj.GetComponent<Rigidbody>();
                 if (rb != null)
@@ -672,7 +684,8 @@ namespace LongHaulOverhaul.VehicleScripts
                 }
             }
 
-            if (ConfigManager.Settings.OptimizeTrailerScripts && state.ScriptStates != null)
+            // Saved script states are written back whatever the setting says now.
+            if (state.ScriptStates != null)
             {
                 MonoBehaviour[] scripts = obj.GetComponents<MonoBehaviour>();
                 int stateIndex = 0;
