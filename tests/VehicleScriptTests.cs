@@ -209,7 +209,13 @@ namespace LongHaulOverhaul.Tests
         [Fact]
         public void PalletPhysicsOptimizerFreezesThePalletOnTheTruckWhileDriving() => Sandbox.Run(() =>
         {
-            var world = Drive();
+            var world = Start();
+            GameObject tied = Object.Instantiate(itemdatabase.d.graklap, new Vector3(0f, 1.5f, -3f), Quaternion.identity);
+            tied.transform.SetParent(world.Truck.transform, true);
+            tied.AddComponent<ConfigurableJoint>();
+            tied.GetComponent<Rigidbody>().isKinematic = true;
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(3f);
             Assert.True(world.Pallet.GetComponent<Rigidbody>().isKinematic);
             Assert.False(world.Pallet.GetComponent<Collider>().enabled);
             Assert.False(world.Pallet.GetComponent<MonoBehaviour>().enabled);
@@ -218,6 +224,22 @@ namespace LongHaulOverhaul.Tests
             Assert.False(world.Pallet.GetComponent<Rigidbody>().isKinematic);
             Assert.True(world.Pallet.GetComponent<Collider>().enabled);
             Assert.True(world.Pallet.GetComponent<MonoBehaviour>().enabled);
+            Assert.True(tied.GetComponent<Rigidbody>().isKinematic);
+
+            // Switching rigidbodies off while driving wakes the pallet at once.
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(3f);
+            ClickSettings("Performance Optimizations", "Disable Car Pallet Rigidbodies (Driving): ON");
+            Assert.False(world.Pallet.GetComponent<Rigidbody>().isKinematic);
+            Leave();
+
+            // With only the rigidbody switch on, leaving still wakes the pallet.
+            ClickSettings("Performance Optimizations", "Disable Car Pallet Rigidbodies (Driving): OFF", "Disable Car Pallet Colliders (Driving): ON", "Disable Car Pallet Scripts (Driving): ON");
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(3f);
+            Assert.True(world.Pallet.GetComponent<Rigidbody>().isKinematic);
+            Leave();
+            Assert.False(world.Pallet.GetComponent<Rigidbody>().isKinematic);
         });
 
         [Fact]

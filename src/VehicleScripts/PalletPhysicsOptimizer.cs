@@ -19,12 +19,13 @@ namespace LongHaulOverhaul.VehicleScripts
     public class PalletPhysicsOptimizer : MonoBehaviour
     {
         /// <summary>
-        /// Saved state of one object from before optimization. The lists hold enabled flags in the
-        /// order GetComponents returned the components, and stay null when that category was not
-        /// touched.
+        /// Saved state of one object from before optimization. RigidbodyChanged marks a body made
+        /// kinematic here. The lists hold enabled flags in the order GetComponents returned the
+        /// components, and stay null when that category was not touched.
         /// </summary>
         private class OptimizationState
         {
+            public bool RigidbodyChanged;
             public bool WasRigidbodyKinematic;
             public List<bool> ColliderStates;
             public List<bool> ScriptStates;
@@ -414,6 +415,7 @@ namespace LongHaulOverhaul.VehicleScripts
                     // it back.
                     state.WasRigidbodyKinematic = rb.isKinematic;
                     rb.isKinematic = true;
+                    state.RigidbodyChanged = true;
                     if (ConfigManager.Settings.EnableVerboseLogging)
                     {
                         DebugLogManager.WriteLog($"[PalletPhysicsOptimizer] Set {obj.name} Rigidbody to kinematic", "Verbose");
@@ -468,7 +470,7 @@ namespace LongHaulOverhaul.VehicleScripts
                 }
             }
 
-            if (state.WasRigidbodyKinematic || state.ColliderStates != null || state.ScriptStates != null)
+            if (state.RigidbodyChanged || state.ColliderStates != null || state.ScriptStates != null)
             {
                 objectStates[obj] = state;
             }
@@ -482,10 +484,10 @@ namespace LongHaulOverhaul.VehicleScripts
             if (obj == null) return;
 
             // Restore Rigidbody
-            if (ConfigManager.Settings.OptimizePalletOnTowCarRigidbodies)
+            if (state.RigidbodyChanged)
             {
-                // Each category is restored according to its switch as it stands now, not as it
-                // stood when Optimize ran.
+                // Each category is restored by what Optimize saved for it, whatever its switch
+                // says now.
                 Rigidbody rb = obj.GetComponent<Rigidbody>();
                 if (rb != null)
                 {
@@ -498,7 +500,7 @@ namespace LongHaulOverhaul.VehicleScripts
             }
 
             // Restore Colliders
-            if (ConfigManager.Settings.OptimizePalletOnTowCarColliders && state.ColliderStates != null)
+            if (state.ColliderStates != null)
             {
                 Collider[] colliders = obj.GetComponents<Collider>();
                 // Flags are applied by position and the loop stops at the shorter length. For
@@ -515,7 +517,7 @@ namespace LongHaulOverhaul.VehicleScripts
             }
 
             // Restore Scripts
-            if (ConfigManager.Settings.OptimizePalletOnTowCarScripts && state.ScriptStates != null)
+            if (state.ScriptStates != null)
             {
                 MonoBehaviour[] scripts = obj.GetComponents<MonoBehaviour>();
                 // Scripts are paired by position in the same way, and this component is skipped.
