@@ -110,6 +110,32 @@ namespace LongHaulOverhaul.Tests
             Assert.True(last.velocity.z < 20f);
             Assert.True(world.Truck.RB.velocity.z > 20f);
             Assert.True(world.Truck.RB.angularVelocity.y > 0f);
+
+            // The second trailer is unhooked; after a pause the first is the last one and draws its force lines.
+            mainscript.M.player.pickedUp = world.Grip2.GetComponent<pickupable>();
+            EngineHost.RunSeconds(0.3f);
+            GameHost.Unhook(world.Trailer2);
+            mainscript.M.player.pickedUp = null;
+            EngineHost.RunSeconds(0.3f);
+            Time.timeScale = 0f;
+            EngineHost.Run(2);
+            Time.timeScale = 1f;
+            EngineHost.Run(2);
+            first.velocity = new Vector3(0f, 0f, 20f);
+            EngineHost.RunSeconds(0.5f);
+            Assert.Empty(EngineHost.Exceptions);
+            Assert.NotNull(world.Trailer1.transform.Find("AxialForceLine"));
+
+            // Started without its Rigidbody while the player sits in the tow car: damps once the body is there.
+            Leave();
+            Object.DestroyImmediate(first);
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(3f);
+            first = world.Trailer1.AddComponent<Rigidbody>();
+            EngineHost.Step();
+            first.velocity = new Vector3(5f, 0f, 5f);
+            EngineHost.Step();
+            Assert.InRange(first.velocity.x, 0.1f, 4.9f);
         });
 
         [Fact]

@@ -88,8 +88,8 @@ namespace LongHaulOverhaul.VehicleScripts
         // Debug lines
         private LineRenderer velocityCorrectionLine;
         /// <summary>
-        /// Created only when the trailer is the last one at Start; ApplyAxialForces draws into
-        /// these two lines.
+        /// Created at Start when the trailer is the last one there, otherwise by ApplyAxialForces
+        /// the first time it draws into these two lines.
         /// </summary>
         private LineRenderer axialForceLine;
         private LineRenderer forwardForceLine;
@@ -156,6 +156,12 @@ namespace LongHaulOverhaul.VehicleScripts
                 CacheTrailerTransforms();
                 CheckIfLastTrailer();
                 isInitialized = trailerRigidbody != null && trailerTransform != null;
+                // The tow car may only now be known, so a player already sitting in it counts as
+                // driving.
+                if (isInitialized)
+                {
+                    PlayerEnteredCar(PlayerCarMonitor.CurrentPlayerCar);
+                }
                 if (!isInitialized && ConfigManager.Settings.EnableVerboseLogging)
                 {
                     DebugLogManager.WriteLog($"[SwayReduction] {gameObject.name}: Still waiting for Rigidbody or transform. Retrying initialization.", "Verbose");
@@ -546,6 +552,12 @@ namespace LongHaulOverhaul.VehicleScripts
             // between settings.
             if (ConfigManager.Settings.ShowSwayReductionDebugLines)
             {
+                // A trailer that became the last one after Start has no force lines yet.
+                if (axialForceLine == null)
+                {
+                    axialForceLine = CreateLineRenderer(gameObject, Color.red, "AxialForceLine");
+                    forwardForceLine = CreateLineRenderer(gameObject, Color.blue, "ForwardForceLine");
+                }
                 DrawForceLine(axialForceLine, trailerPosition, axialForceVectorLast, AxialBaseForceMultiplier);
                 DrawForceLine(forwardForceLine, towCarRigidbody.position, axialForceVectorTowCar, AxialBaseForceMultiplier);
             }
