@@ -5,6 +5,7 @@
  */
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using LongHaulOverhaul.Config;
 using LongHaulOverhaul.GeneralMonitors;
 using LongHaulOverhaul.GripPickup;
@@ -308,6 +309,15 @@ namespace LongHaulOverhaul.Tests
 
             Assert.True(rear.velocity.magnitude <= 2f * 1.01f);
             Assert.True(Quaternion.Angle(rear.rotation, Quaternion.Euler(0f, 40f, 0f)) > 1f);
+
+            // A grip prefab whose root has its own Rigidbody still gives a set-up grip.
+            typeof(OverhauledTowHook).GetField("hookEndPrefab", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(itemdatabase.d.gtowinghook.GetComponent<OverhauledTowHook>(), itemdatabase.d.graklap);
+            Object.Instantiate(itemdatabase.d.gtowinghook, new Vector3(5f, 0.5f, -4f), Quaternion.identity);
+            EngineHost.Run(2);
+            GameObject prefabGrip = Object.FindObjectsOfType<pickupable>().Select(p => p.gameObject).Single(g => g.name == "Raklap(Clone)");
+            Assert.Equal(10f, prefabGrip.GetComponent<Rigidbody>().mass);
+            Assert.True(prefabGrip.GetComponent<pickupable>().enabled);
         });
 
         [Fact]

@@ -191,9 +191,9 @@ public class OverhauledTowHook : MonoBehaviour
         {
             if (comp.GetType() != typeof(Transform))
             {
-                // Destroy is deferred until the end of the frame, so stripped components still
-                // exist while the new ones are added below.
-                Destroy(comp);
+                // Destroyed at once, so a Rigidbody from the prefab is gone before the new one
+                // is added below.
+                DestroyImmediate(comp);
             }
         }
 
@@ -473,8 +473,7 @@ public class OverhauledTowHook : MonoBehaviour
             yield break;
         }
 
-        // Waits until the end of the frame, by which time the deferred Destroy calls in Start have
-        // taken effect.
+        // Waits until the end of the frame, after the grip's new components are in place.
         yield return new WaitForEndOfFrame();
 
         // Enable and activate components after delay

@@ -58,6 +58,8 @@ namespace UnityEngine
         Slerp
     }
 
+    /// <summary>One to an object, as in the engine: adding a second returns null.</summary>
+    [DisallowMultipleComponent]
     public class Rigidbody : Component
     {
         public Vector3 velocity;
