@@ -334,6 +334,12 @@ namespace LongHaulOverhaul.Tests
             Assert.True(ConfigManager.Settings.DisableTrailerCollisions);
             GameObject mount = world.Trailer1.GetComponentInChildren<mountStuff>(true).gameObject;
             Renderer body = world.Trailer1.GetComponent<Renderer>();
+            GameObject shelf = new GameObject("Shelf");
+            shelf.transform.SetParent(world.Trailer1.transform, false);
+            shelf.SetActive(false);
+            GameObject stowed = new GameObject("Stowed");
+            stowed.transform.SetParent(shelf.transform, false);
+            stowed.AddComponent<mountStuff>();
 
             Drive(world);
             int layer = world.Trailer1.layer;
@@ -347,6 +353,8 @@ namespace LongHaulOverhaul.Tests
             Assert.Equal(0, world.Trailer1.layer);
             Assert.True(mount.activeSelf);
             Assert.Equal(Color.white, body.material.color);
+            shelf.SetActive(true);
+            Assert.True(stowed.activeInHierarchy);
 
             Drive(world);
             Assert.Equal(layer, world.Trailer2.layer);
@@ -354,6 +362,46 @@ namespace LongHaulOverhaul.Tests
             EngineHost.Run(1);
             Assert.Equal(0, world.Trailer2.layer);
             Assert.True(mount.activeSelf);
+
+            // After Cleanup and Initialize, an entry during the new setup delay is ghosted once
+            // setup is done, and leaving restores the trailers.
+            GameHost.ExitCar();
+            while (PlayerCarMonitor.CurrentPlayerCar != null)
+            {
+                EngineHost.Run(1);
+            }
+            EngineHost.Click("Disable Trailer Collisions (Driving): OFF");
+            EngineHost.RunSeconds(1.5f);
+            TrailerCollisionManager.Cleanup();
+            TrailerCollisionManager.Initialize();
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(0.6f);
+            Assert.Same(world.Truck, PlayerCarMonitor.CurrentPlayerCar);
+            EngineHost.RunSeconds(1f);
+            Assert.Equal(layer, world.Trailer1.layer);
+            Leave();
+            Assert.Equal(0, world.Trailer1.layer);
+            Assert.Equal(Color.white, body.material.color);
+        });
+
+        [Fact]
+        public void EnteringBeforeTheCollisionSetupIsDoneGhostsOnceItIs() => Sandbox.Run(() =>
+        {
+            TestHost.StartMenu();
+            ConfigManager.Settings.DisableTrailerCollisions = true;
+            GameHost.CreateDatabase();
+            ModLoader.DatabaseLoaded();
+            EngineHost.Run(2);
+            var world = GameHost.LoadWorld();
+            // Slow frames at load: the setup's 50 frames outlast the car monitor's first poll.
+            EngineHost.FrameTime = 0.1f;
+            ModLoader.GameLoad();
+            GameHost.EnterCar(world.Truck);
+            EngineHost.RunSeconds(2.5f);
+            Assert.Same(world.Truck, PlayerCarMonitor.CurrentPlayerCar);
+            Assert.Equal(0, world.Trailer1.layer);
+            EngineHost.RunSeconds(3f);
+            Assert.True(world.Trailer1.layer >= 8);
         });
     }
 }

@@ -41,8 +41,8 @@ namespace LongHaulOverhaul.VehicleScripts
         /// </summary>
         private static Dictionary<Renderer, Color> originalColors = new Dictionary<Renderer, Color>();
         /// <summary>
-        /// Maps each mountStuff to the activeInHierarchy value of its GameObject, read before the
-        /// disable pass deactivates it.
+        /// Maps each mountStuff to the activeSelf value of its GameObject, read before the disable
+        /// pass deactivates it.
         /// </summary>
         private static Dictionary<mountStuff, bool> mountStuffOriginalStates = new Dictionary<mountStuff, bool>();
         /// <summary>
@@ -66,8 +66,7 @@ namespace LongHaulOverhaul.VehicleScripts
             if (ConfigManager.Settings.EnableDebugLogging)
                 DebugLogManager.WriteLog("[TrailerCollisionManager] Static constructor: Subscribing to PlayerCarMonitor events.", "Debug");
 
-            // The handlers added here are removed in Cleanup. Nothing in this class adds them
-            // again afterwards.
+            // The handlers added here are removed in Cleanup, and Initialize adds them again.
             PlayerCarMonitor.OnPlayerEnteredCar += OnPlayerEnteredCar;
             PlayerCarMonitor.OnPlayerExitedCar += OnPlayerExitedCar;
         }
@@ -83,6 +82,12 @@ namespace LongHaulOverhaul.VehicleScripts
 
             if (ConfigManager.Settings.EnableDebugLogging)
                 DebugLogManager.WriteLog("[TrailerCollisionManager] Initialize called.", "Debug");
+
+            // Removed first, so the handlers the static constructor added are not doubled.
+            PlayerCarMonitor.OnPlayerEnteredCar -= OnPlayerEnteredCar;
+            PlayerCarMonitor.OnPlayerEnteredCar += OnPlayerEnteredCar;
+            PlayerCarMonitor.OnPlayerExitedCar -= OnPlayerExitedCar;
+            PlayerCarMonitor.OnPlayerExitedCar += OnPlayerExitedCar;
 
             // The coroutine needs the runner, because this static class has no MonoBehaviour of
             // its own to run it.
@@ -140,7 +145,7 @@ namespace LongHaulOverhaul.VehicleScripts
                 DebugLogManager.WriteLog("[TrailerCollisionManager] Initialization complete.", "Info");
 
             // Check if player is already in a car
-            if (PlayerCarMonitor.CurrentPlayerCar != null && ConfigManager.Settings.DisableTrailerCollisions)
+            if (PlayerCarMonitor.CurrentPlayerCar != null && ConfigManager.Settings.DisableTrailerCollisions && !isNoCollisionActive)
             {
                 // The saved state must be captured before DisableCollisions changes layers,
                 // colours and mount activity. Reversing the order would save ghosted values as the
@@ -316,9 +321,9 @@ namespace LongHaulOverhaul.VehicleScripts
                                 {
                                     // A mountStuff reached through more than one trailer key is
                                     // simply overwritten with the same value.
-                                    mountStuffOriginalStates[mountStuff] = mountStuff.gameObject.activeInHierarchy;
+                                    mountStuffOriginalStates[mountStuff] = mountStuff.gameObject.activeSelf;
                                     if (ConfigManager.Settings.EnableDebugLogging)
-                                        DebugLogManager.WriteLog($"[TrailerCollisionManager] Stored mountStuff state - Object: {mountStuff.gameObject.name}, Active: {mountStuff.gameObject.activeInHierarchy}", "Debug");
+                                        DebugLogManager.WriteLog($"[TrailerCollisionManager] Stored mountStuff state - Object: {mountStuff.gameObject.name}, Active: {mountStuff.gameObject.activeSelf}", "Debug");
                                 }
                             }
 
@@ -445,7 +450,7 @@ namespace LongHaulOverhaul.VehicleScripts
                 }
                 else
                 {
-                    // The restore puts back the activeInHierarchy value recorded before ghosting.
+                    // The restore puts back the activeSelf value recorded before ghosting.
                     if (mountStuffOriginalStates.TryGetValue(mountStuff, out bool originalState))
                     {
                         mountStuff.gameObject.SetActive(originalState);
@@ -598,8 +603,8 @@ namespace LongHaulOverhaul.VehicleScripts
         }
 
         /// <summary>
-        /// Ghosts trailers on entry only when the setting is on and ghosting is not already active.
-        /// The car argument is used only for the log line.
+        /// Ghosts trailers on entry only when the setting is on, the layer setup has completed and
+        /// ghosting is not already active. The car argument is used only for the log line.
         /// </summary>
         private static void OnPlayerEnteredCar(carscript car)
         {
@@ -607,8 +612,9 @@ namespace LongHaulOverhaul.VehicleScripts
                 DebugLogManager.WriteLog($"[TrailerCollisionManager] OnPlayerEnteredCar - Car: {(car != null ? car.gameObject.name : "null")}", "Debug");
 
             // Without the isNoCollisionActive guard, entering again would save the tinted colours
-            // and moved layers as the originals.
-            if (ConfigManager.Settings.DisableTrailerCollisions && !isNoCollisionActive)
+            // and moved layers as the originals. Before setup there is no layer to move them to;
+            // DelayedLayerSetup ghosts for a player already in a car.
+            if (ConfigManager.Settings.DisableTrailerCollisions && isInitialized && !isNoCollisionActive)
             {
                 StoreOriginalStates();
                 DisableCollisions();
@@ -743,8 +749,8 @@ namespace LongHaulOverhaul.VehicleScripts
         }
 
         /// <summary>
-        /// Detaches all event handlers, restores trailers if any layers were saved, and then clears
-        /// all saved state and both flags so Initialize can run its setup again.
+        /// Detaches all event handlers, restores trailers if ghosting is active, and then clears all
+        /// saved state and both flags so Initialize can run its setup again.
         /// </summary>
         public static void Cleanup()
         {
@@ -756,8 +762,8 @@ namespace LongHaulOverhaul.VehicleScripts
             PlayerCarMonitor.OnPlayerEnteredCar -= OnPlayerEnteredCar;
             PlayerCarMonitor.OnPlayerExitedCar -= OnPlayerExitedCar;
 
-            // Restore original states if any were stored
-            if (originalLayers.Count > 0)
+            // Restore original states if trailers are ghosted
+            if (isNoCollisionActive)
             {
                 // Restoring before the dictionaries are cleared below is required, since the
                 // restore pass reads them.
