@@ -383,6 +383,13 @@ namespace LongHaulOverhaul.Tests
             trailer.velocity = new Vector3(0f, 0f, 0.01f);
             EngineHost.Step();
             Assert.Equal(0.01f, trailer.velocity.z);
+
+            // A pause keeps a rolling trailer's velocity.
+            Leave();
+            trailer.velocity = new Vector3(0f, 0f, 1f);
+            Time.timeScale = 0f;
+            EngineHost.Run(2);
+            Assert.Equal(1f, trailer.velocity.z);
         });
 
         [Fact]

@@ -240,10 +240,10 @@ namespace LongHaulOverhaul.VehicleScripts
         {
             isPaused = true;
             // Reset velocity when pausing to prevent issues
-            if (trailerRigidbody != null)
+            if (trailerRigidbody != null && ConfigManager.Settings.EnableTrailerFrictionFix && !isPlayerDriving && trailerRigidbody.velocity.magnitude < SpeedThreshold)
             {
-                // Clearing the velocity on pause means the trailer resumes from rest, so no motion
-                // from before the pause carries over.
+                // Only a creep the fix itself would cancel (enabled, on foot, below the speed
+                // gate) is cleared, so that trailer resumes from rest; other motion carries over.
                 trailerRigidbody.velocity = Vector3.zero;
             }
         }
