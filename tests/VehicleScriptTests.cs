@@ -164,6 +164,16 @@ namespace LongHaulOverhaul.Tests
             Time.timeScale = 1f;
             EngineHost.Run(5);
             Assert.Equal(15f, world.Truck.RB.velocity.z, 3);
+
+            // Stopped and standing still before the pause, it stays stopped after it.
+            EngineHost.RunSeconds(0.5f);
+            world.Truck.RB.velocity = Vector3.zero;
+            EngineHost.RunSeconds(1.5f);
+            Time.timeScale = 0f;
+            EngineHost.Run(5);
+            Time.timeScale = 1f;
+            EngineHost.Run(5);
+            Assert.Equal(Vector3.zero, world.Truck.RB.velocity);
         });
 
         [Fact]

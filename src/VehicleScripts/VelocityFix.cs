@@ -1,5 +1,5 @@
 /*
- * Keeps a rolling record of a vehicle's non-zero Rigidbody velocities during physics steps. When
+ * Keeps a rolling record of a vehicle's Rigidbody velocities during physics steps. When
  * the pause monitor signals an unpause, it rebuilds one velocity from that record and forces it
  * onto the body for several steps. Start must find a Rigidbody, and it subscribes to the unpause
  * and setting-changed events that OnDestroy removes again. StartRestoreVelocity computes the
@@ -19,12 +19,12 @@ namespace LongHaulOverhaul.VehicleScripts
     public class VelocityFix : MonoBehaviour
     {
         /// <summary>
-        /// Up to 50 recent non-zero velocities, oldest first; RestoreVelocity takes its speed from
-        /// the median magnitude of these.
+        /// Up to 50 recent velocities, oldest first; RestoreVelocity takes its speed from the
+        /// median magnitude of these.
         /// </summary>
         private List<Vector3> velocityHistory = new List<Vector3>(50);
         /// <summary>
-        /// Unit-length copies of the same samples, added and trimmed together with velocityHistory
+        /// Normalized copies of the same samples, added and trimmed together with velocityHistory
         /// so both lists always hold the same count; their average gives the restore direction.
         /// </summary>
         private List<Vector3> velocityDirectionHistory = new List<Vector3>(50);
@@ -170,29 +170,22 @@ namespace LongHaulOverhaul.VehicleScripts
                 return;
             }
 
-            // Record velocity, ignoring zero velocities
+            // Record velocity, zero velocities included
             Vector3 currentVelocity = rb.velocity;
-            // Zero samples, such as a standstill, are dropped so they can't pull the median speed
-            // or the average direction toward zero.
-            if (currentVelocity.magnitude > 0f)
+            // Zero samples, such as a standstill, are kept too, so once they are half the history
+            // the median speed is zero and a vehicle at rest is restored at rest.
+            velocityHistory.Add(currentVelocity);
+            velocityDirectionHistory.Add(currentVelocity.normalized);
+            // Once the count passes 50, one sample is removed from the front of both lists,
+            // which keeps them aligned index for index.
+            if (velocityHistory.Count > VelocityHistoryCount)
             {
-                velocityHistory.Add(currentVelocity);
-                velocityDirectionHistory.Add(currentVelocity.normalized);
-                // Once the count passes 50, one sample is removed from the front of both lists,
-                // which keeps them aligned index for index.
-                if (velocityHistory.Count > VelocityHistoryCount)
-                {
-                    velocityHistory.RemoveAt(0);
-                    velocityDirectionHistory.RemoveAt(0);
-                }
-                if (ConfigManager.Settings.EnableVerboseLogging)
-                {
-                    DebugLogManager.WriteLog($"[VelocityFix] Recorded non-zero velocity for {gameObject.name}: {currentVelocity.magnitude:F2}", "Verbose");
-                }
+                velocityHistory.RemoveAt(0);
+                velocityDirectionHistory.RemoveAt(0);
             }
-            else if (ConfigManager.Settings.EnableVerboseLogging)
+            if (ConfigManager.Settings.EnableVerboseLogging)
             {
-                DebugLogManager.WriteLog($"[VelocityFix] Skipped zero velocity for {gameObject.name}, history count: {velocityHistory.Count}", "Verbose");
+                DebugLogManager.WriteLog($"[VelocityFix] Recorded velocity for {gameObject.name}: {currentVelocity.magnitude:F2}", "Verbose");
             }
         }
 
