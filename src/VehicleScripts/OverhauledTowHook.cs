@@ -86,7 +86,8 @@ public class OverhauledTowHook : MonoBehaviour
     private const float correctionFactor = 0.1f;
     
     /// <summary>
-    /// This value also sets the mass of the hook and grip bodies, which is 10.
+    /// Caps only the loose grip's speed; the mass of 10 on the hook and grip bodies is set
+    /// separately.
     /// </summary>
     private const float maxVelocity = 10f; // Maximum velocity in units per second
     
@@ -123,7 +124,7 @@ public class OverhauledTowHook : MonoBehaviour
             // Only a newly added body gets these settings. An existing Rigidbody keeps its own,
             // apart from the mass that Start overwrites.
             towHookRb = gameObject.AddComponent<Rigidbody>();
-            towHookRb.mass = maxVelocity;
+            towHookRb.mass = 10f;
             towHookRb.isKinematic = false;
             towHookRb.useGravity = true;
             towHookRb.interpolation = RigidbodyInterpolation.Interpolate;
@@ -198,7 +199,7 @@ public class OverhauledTowHook : MonoBehaviour
         }
 
         gripRb = towHookGrip.AddComponent<Rigidbody>();
-        gripRb.mass = maxVelocity;
+        gripRb.mass = 10f;
         gripRb.isKinematic = false;
         gripRb.useGravity = true;
         gripRb.interpolation = RigidbodyInterpolation.Interpolate;
@@ -326,7 +327,7 @@ public class OverhauledTowHook : MonoBehaviour
                     // Tolerance is 1% of the front speed, but never below 0.01. Front at 20 and
                     // rear at 20.5 gives a gap of 0.5, which is above 0.2, so the rear velocity is
                     // rescaled to length 20 and keeps its direction.
-                    float velocityTolerance = Mathf.Max(frontVelocity * 0.01f, 0.01f);
+                    float velocityTolerance = Mathf.Max(frontVelocity * speedPercentOffset, minSpeedThreshold);
                     
                     if (backVelocity - frontVelocity > velocityTolerance)
                     {
@@ -369,12 +370,12 @@ public class OverhauledTowHook : MonoBehaviour
             if (rearCarRb != null && frontCarRb != null && !hasTeleported)
             {
                 // Teleport the rear car so the grip sits at the target distance from the hook
-                Vector3 frontCarTargetPosition = transform.position + towDirection * targetDistance;
+                Vector3 gripTargetPosition = transform.position + towDirection * targetDistance;
                 Vector3 offsetVector = rearCarRb.position - towHookGrip.transform.position;
                 // Moves the rear body by the same offset that takes the grip to 0.5 units from the
                 // hook along the current line. The rear body keeps its position relative to the
                 // grip.
-                Vector3 rearCarTargetPosition = frontCarTargetPosition + offsetVector;
+                Vector3 rearCarTargetPosition = gripTargetPosition + offsetVector;
                 rearCarRb.position = rearCarTargetPosition;
                 hasTeleported = true;
             }
@@ -383,19 +384,19 @@ public class OverhauledTowHook : MonoBehaviour
             if (rearCarRb != null && frontCarRb != null)
             {
                 float interpolant = 0f;
-                Vector3 frontForce = Vector3.zero;
-                Vector3 rearForce = Vector3.zero;
+                Vector3 gripForce = Vector3.zero;
+                Vector3 hookForce = Vector3.zero;
 
                 // Use the rear vehicle rigidbody mass to scale the forces
-                float rearMotorcycleMass = rearCarRb.mass;
+                float rearCarMass = rearCarRb.mass;
                 // Force application if rear hook is too far away from the front hook
                 if (distance > targetDistance)
                 {
                     // Distance 0.6 gives (0.6 - 0.5) / 0.25 = 0.4, and 0.75 or more gives 1. The
                     // grip is then pulled toward the hook and the hook toward the grip.
                     interpolant = Mathf.Clamp01((distance - targetDistance) / minForceDistance);
-                    frontForce = towDirection * maxForce * interpolant * rearMotorcycleMass * -1f;
-                    rearForce = frontForce * -1f;
+                    gripForce = towDirection * maxForce * interpolant * rearCarMass * -1f;
+                    hookForce = gripForce * -1f;
                 }
                 // Push force when hooks are too close
                 else if (distance < targetDistance)
@@ -403,15 +404,15 @@ public class OverhauledTowHook : MonoBehaviour
                     // Same ramp compressed. A distance of 0.4 gives 0.4, and the signs flip so the
                     // two ends push apart.
                     interpolant = Mathf.Clamp01((targetDistance - distance) / minForceDistance);
-                    frontForce = towDirection * maxForce * interpolant * rearMotorcycleMass;
-                    rearForce = frontForce * -1f;
+                    gripForce = towDirection * maxForce * interpolant * rearCarMass;
+                    hookForce = gripForce * -1f;
                 }
 
                 // Apply force to the grip and hook bodies
-                gripRb.AddForce(frontForce, ForceMode.Force);
+                gripRb.AddForce(gripForce, ForceMode.Force);
                 // Both forces are scaled by the rear vehicle's mass but act on the 10-mass hook
                 // and grip bodies.
-                towHookRb.AddForce(rearForce, ForceMode.Force);
+                towHookRb.AddForce(hookForce, ForceMode.Force);
             }
         }
         else
@@ -485,7 +486,7 @@ public class OverhauledTowHook : MonoBehaviour
         if (objRb != null)
         {
             // Sets the grip's mass to 10 again, the value it was given in Start.
-            objRb.mass = maxVelocity;
+            objRb.mass = 10f;
         }
     }
 }
