@@ -46,7 +46,7 @@ namespace LongHaulOverhaul.Services
                     // Ensure unique entries using the trailer's instance ID
                     if (!TrailerListDataStore.GlobalTrailerList.ContainsKey(trailerId))
                     {
-                        // Initialize with trailer GameObject and null values for connectedTowTruckId and grip
+                        // Initialize with trailer GameObject and null values for gripId and grip
                         TrailerListDataStore.GlobalTrailerList[trailerId] = new Tuple<GameObject, int?, GameObject>(trailer.gameObject, null, null);
 
                         // Find the grip (if any)
@@ -63,7 +63,7 @@ namespace LongHaulOverhaul.Services
                         // Update the GlobalTrailerList with grip
                         TrailerListDataStore.GlobalTrailerList[trailerId] = new Tuple<GameObject, int?, GameObject>(trailer.gameObject, null, grip);
 
-                        // Set connectedTowTruckId to grip's ID or -1 if no grip
+                        // Set gripId to grip's ID or -1 if no grip
                         if (grip != null)
                         {
                             // Item2 ends up as the grip's own instance ID, not a vehicle's, or -1
@@ -74,7 +74,7 @@ namespace LongHaulOverhaul.Services
                         }
                         else
                         {
-                            // Connected Tow Truck is empty (-1)
+                            // Grip ID is empty (-1)
                             TrailerListDataStore.GlobalTrailerList[trailerId] = new Tuple<GameObject, int?, GameObject>(trailer.gameObject, -1, null);
                         }
                     }
@@ -113,7 +113,7 @@ namespace LongHaulOverhaul.Services
                 foreach (var kvp in TrailerListDataStore.GlobalTrailerList)
                 {
                     int trailerId = kvp.Key;
-                    var (trailer, connectedTowTruckId, grip) = kvp.Value;
+                    var (trailer, gripId, grip) = kvp.Value;
 
                     // Stays null when there is no grip or the grip has no joint or connected body;
                     // every trailer still gets an entry, with null meaning nothing is attached.
@@ -167,7 +167,7 @@ namespace LongHaulOverhaul.Services
                 foreach (var kvp in TrailerListDataStore.GlobalTrailerList)
                 {
                     int trailerId = kvp.Key;
-                    var (trailer, connectedTowTruckId, grip) = kvp.Value;
+                    var (trailer, gripId, grip) = kvp.Value;
 
                     if (grip != null)
                     {
@@ -178,7 +178,7 @@ namespace LongHaulOverhaul.Services
                         Vector3 relativePos = trailer.transform.InverseTransformPoint(grip.transform.position);
                         // Item2 serves as the grip ID here, since both list builders store the
                         // grip's instance ID there whenever a grip is set.
-                        TrailerListDataStore.GripRelativePositions[trailerId] = (connectedTowTruckId.Value, relativePos);
+                        TrailerListDataStore.GripRelativePositions[trailerId] = (gripId.Value, relativePos);
                     }
                 }
 

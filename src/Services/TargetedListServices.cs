@@ -99,16 +99,16 @@ namespace LongHaulOverhaul.Services
                         // Unlike GenerateGlobalTrailerList, a trailer without a grip keeps Item2
                         // null here rather than -1, so code that reads Item2 has to handle both
                         // values.
-                        int? connectedTowTruckId = null;
+                        int? gripId = null;
 
                         if (joint != null && joint.connectedBody != null)
                         {
                             grip = joint.connectedBody.gameObject;
-                            connectedTowTruckId = grip.GetInstanceID();
+                            gripId = grip.GetInstanceID();
                         }
 
                         // Add to GlobalTrailerList
-                        TrailerListDataStore.GlobalTrailerList[trailerId] = new Tuple<GameObject, int?, GameObject>(trailer.gameObject, connectedTowTruckId, grip);
+                        TrailerListDataStore.GlobalTrailerList[trailerId] = new Tuple<GameObject, int?, GameObject>(trailer.gameObject, gripId, grip);
 
                         if (ConfigManager.Settings.EnableInfoLogging)
                         {

@@ -22,7 +22,7 @@ namespace LongHaulOverhaul.Utility
         /// <summary>
         /// Gets the global dictionary of trailers.
         /// Key: Trailer GameObject's instance ID.
-        /// Value: Tuple containing Trailer GameObject, Connected Truck Instance ID (nullable), and Grip GameObject (nullable).
+        /// Value: Tuple containing Trailer GameObject, Grip GameObject's instance ID (nullable), and Grip GameObject (nullable).
         /// </summary>
         public static Dictionary<int, Tuple<GameObject, int?, GameObject>> GlobalTrailerList { get; private set; } = new Dictionary<int, Tuple<GameObject, int?, GameObject>>();
 
