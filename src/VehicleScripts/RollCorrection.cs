@@ -152,11 +152,11 @@ namespace LongHaulOverhaul.VehicleScripts
             float downForceAmount = ConfigManager.Settings.DownForceStrength * mass * tiltFactor;
             // Points along the vehicle's own down axis, so at large tilts it pushes sideways in
             // world space.
-            Vector3 dampedDownForce = -upDirection * downForceAmount;
+            Vector3 downForce = -upDirection * downForceAmount;
 
             // Default to unscaled values
             float appliedRollTorque = rollTorque;
-            Vector3 appliedDownForce = dampedDownForce;
+            Vector3 appliedDownForce = downForce;
             // Stays 0 for trailers; it is only computed for cars and shown in the log.
             float dampingFactor = 0f;
 
@@ -181,13 +181,13 @@ namespace LongHaulOverhaul.VehicleScripts
                     appliedRollTorque = rollTorque;
                 }
 
-                if (dampedDownForce.magnitude > lastDownForce.magnitude)
+                if (downForce.magnitude > lastDownForce.magnitude)
                 {
-                    appliedDownForce = dampedDownForce * dampingFactor;
+                    appliedDownForce = downForce * dampingFactor;
                 }
                 else
                 {
-                    appliedDownForce = dampedDownForce;
+                    appliedDownForce = downForce;
                 }
             }
 

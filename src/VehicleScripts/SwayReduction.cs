@@ -537,8 +537,7 @@ namespace LongHaulOverhaul.VehicleScripts
             // The tow car gets the same magnitude along its forward axis, turned by 2° the other
             // way about its own right axis, so the two forces pull the coupling apart.
             Vector3 baseForceDirectionTowCar = towCarTransform.forward;
-            Vector3 upVector = towCarTransform.right;
-            Vector3 axialForceVectorTowCar = Quaternion.AngleAxis(2f, upVector) * baseForceDirectionTowCar * smoothedAxialForce;
+            Vector3 axialForceVectorTowCar = Quaternion.AngleAxis(2f, towCarTransform.right) * baseForceDirectionTowCar * smoothedAxialForce;
             towCarRigidbody.AddForce(axialForceVectorTowCar, ForceMode.Force);
 
             // Torque about the tow car's up axis grows with steer and smoothed force. E.g. 45000

@@ -232,15 +232,15 @@ namespace LongHaulOverhaul.VehicleScripts
                 float wheelSpeedKmH = Mathf.Abs(smoothedRPM) * (radius * 2f * Mathf.PI) / 60f * 3.6f;
                 // Using 'speed' property from carscript to compare against wheelSpeedKmH
                 float speedDifference = Mathf.Abs(carScript.speed - wheelSpeedKmH);
-    // Differences up to CarMinSpeedDif count as no slip; above it InverseLerp scales linearly and
-    // clamps at 1, e.g. limits 5 and 25 with a difference of 15 give 0.5.
-    float minSpeedDif = mainscript.M.CarMinSpeedDif;
-    float maxSpeedDif = mainscript.M.CarMaxSpeedDif;
+                // Differences up to CarMinSpeedDif count as no slip; above it InverseLerp scales
+                // linearly and clamps at 1, e.g. limits 5 and 25 with a difference of 15 give 0.5.
+                float minSpeedDif = mainscript.M.CarMinSpeedDif;
+                float maxSpeedDif = mainscript.M.CarMaxSpeedDif;
 
-    if (speedDifference > minSpeedDif)
-    {
-        rawLoudness = Mathf.InverseLerp(minSpeedDif, maxSpeedDif, speedDifference);
-    }
+                if (speedDifference > minSpeedDif)
+                {
+                    rawLoudness = Mathf.InverseLerp(minSpeedDif, maxSpeedDif, speedDifference);
+                }
             }
             return rawLoudness;
         }

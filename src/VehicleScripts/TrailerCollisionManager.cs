@@ -130,9 +130,9 @@ namespace LongHaulOverhaul.VehicleScripts
             Physics.IgnoreLayerCollision(SelfCollisionRemover, SelfCollisionRemover, true);
 
             // Ignore collisions with no-collide tow car layers
-            foreach (int noCollisideTowCarLayer in TrailerCollisionUtils.NoCollideTowCarLayers)
+            foreach (int noCollideTowCarLayer in TrailerCollisionUtils.NoCollideTowCarLayers)
             {
-                Physics.IgnoreLayerCollision(SelfCollisionRemover, noCollisideTowCarLayer, true);
+                Physics.IgnoreLayerCollision(SelfCollisionRemover, noCollideTowCarLayer, true);
             }
 
             // Subscribe to config changes

@@ -14,6 +14,7 @@ using UnityEngine;
 using LongHaulOverhaul.Config;
 using LongHaulOverhaul.GeneralMonitors;
 using LongHaulOverhaul.GeneralManagers;
+using LongHaulOverhaul.Utility;
 
 namespace LongHaulOverhaul.VehicleScripts
 {
@@ -69,7 +70,7 @@ namespace LongHaulOverhaul.VehicleScripts
             // Each entry maps a vehicle ID to a collection of trailer instance IDs, and the first
             // vehicle listing this trailer wins. The lookup runs only here, so the list must
             // already be filled when Awake runs.
-            foreach (var mapping in global::LongHaulOverhaul.Utility.TrailerListDataStore.OrderedTrailerList)
+            foreach (var mapping in TrailerListDataStore.OrderedTrailerList)
             {
                 if (mapping.Value.Item2.Contains(myTrailerId))
                 {

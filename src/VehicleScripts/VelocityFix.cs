@@ -22,12 +22,12 @@ namespace LongHaulOverhaul.VehicleScripts
         /// Up to 50 recent velocities, oldest first; RestoreVelocity takes its speed from the
         /// median magnitude of these.
         /// </summary>
-        private List<Vector3> velocityHistory = new List<Vector3>(50);
+        private List<Vector3> velocityHistory = new List<Vector3>(VelocityHistoryCount);
         /// <summary>
         /// Normalized copies of the same samples, added and trimmed together with velocityHistory
         /// so both lists always hold the same count; their average gives the restore direction.
         /// </summary>
-        private List<Vector3> velocityDirectionHistory = new List<Vector3>(50);
+        private List<Vector3> velocityDirectionHistory = new List<Vector3>(VelocityHistoryCount);
         /// <summary>
         /// Velocity chosen by the last RestoreVelocity call and written again on each physics step
         /// while restore steps remain.
