@@ -131,11 +131,11 @@ namespace LongHaulOverhaul
             // Same lookup and duplicate guard as the trailer fields, for the single tow hook
             // field.
             var field = typeof(itemdatabase).GetField("gtowinghook", BindingFlags.Instance | BindingFlags.Public);
-            if (field != null && field.GetValue(itemdatabase.d) is GameObject TowinHook)
+            if (field != null && field.GetValue(itemdatabase.d) is GameObject towingHook)
             {
-                if (TowinHook.GetComponent<OverhauledTowHook>() == null)
+                if (towingHook.GetComponent<OverhauledTowHook>() == null)
                 {
-                    TowinHook.AddComponent<OverhauledTowHook>();
+                    towingHook.AddComponent<OverhauledTowHook>();
                     if (ConfigManager.Settings.EnableInfoLogging)
                     {
                         DebugLogManager.WriteLog("Added OverhauledTowHook to gtowinghook", "Info");

@@ -103,8 +103,7 @@ namespace LongHaulOverhaul.Config
                 switch (fieldInfo.FieldType.Name)
                 {
                     case "Boolean":
-                        bool boolVal = (bool)fieldValue;
-                        fieldValueStr = boolVal.ToString().ToLower();
+                        fieldValueStr = ((bool)fieldValue).ToString().ToLower();
                         break;
                     case "Single":
                         // Expected values must use the saved text: "true" or "false", floats with

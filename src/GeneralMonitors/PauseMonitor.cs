@@ -129,25 +129,25 @@ namespace LongHaulOverhaul.GeneralMonitors
             TrailerGripFixer.ResetAllGripsOnce();
 
             // Gather and reinitialize all available TrailerBrakes
-            TrailerBrakes[] allEnhancedBrakes = FindObjectsOfType<TrailerBrakes>();
-            foreach (var enhancedBrakes in allEnhancedBrakes)
+            TrailerBrakes[] allTrailerBrakes = FindObjectsOfType<TrailerBrakes>();
+            foreach (var trailerBrakes in allTrailerBrakes)
             {
                 // Each trailer gets its own try, so one failing ReapplyBrakes is logged and the
                 // remaining trailers are still processed.
                 try
                 {
-                    enhancedBrakes.ReapplyBrakes();
+                    trailerBrakes.ReapplyBrakes();
                     if (ConfigManager.Settings.EnableInfoLogging)
-                        DebugLogManager.WriteLog($"[PauseMonitor] Reapplied brakes for Trailer ID: {enhancedBrakes.GetTrailerID()}.", "Info");
+                        DebugLogManager.WriteLog($"[PauseMonitor] Reapplied brakes for Trailer ID: {trailerBrakes.GetTrailerID()}.", "Info");
                 }
                 catch (Exception ex)
                 {
-                    DebugLogManager.WriteLog($"[PauseMonitor] Error reapplying brakes for Trailer ID: {enhancedBrakes.GetTrailerID()}. Exception: {ex.Message}\nStack: {ex.StackTrace}", "Error");
+                    DebugLogManager.WriteLog($"[PauseMonitor] Error reapplying brakes for Trailer ID: {trailerBrakes.GetTrailerID()}. Exception: {ex.Message}\nStack: {ex.StackTrace}", "Error");
                 }
             }
 
             if (ConfigManager.Settings.EnableDebugLogging)
-                DebugLogManager.WriteLog($"[PauseMonitor] Processed {allEnhancedBrakes.Length} TrailerBrakes.", "Debug");
+                DebugLogManager.WriteLog($"[PauseMonitor] Processed {allTrailerBrakes.Length} TrailerBrakes.", "Debug");
 
             // Fire the OnUnpause event here
             OnUnpause?.Invoke();

@@ -640,10 +640,10 @@ namespace LongHaulOverhaul.Patches
 
                     // TorqueCurve extends to the RPM cap; with a multiplier of 1.2 its keys run 0
                     // to 120, and keys above 100 start at 0.001 so recorded values replace them.
-                    float rpmLimit = ConfigManager.Settings.RpmCapOffsetMultiplier * 100f;
-                    for (int i = 0; i <= (int)rpmLimit; i++)
+                    float rpmLimitPercent = ConfigManager.Settings.RpmCapOffsetMultiplier * 100f;
+                    for (int i = 0; i <= (int)rpmLimitPercent; i++)
                     {
-                        float rpmPercent = (float)i;
+                        float rpmPercent = i;
                         float initialTorque = rpmPercent <= 100f ? (DefaultTorqueCurve.ContainsKey(rpmPercent) ? DefaultTorqueCurve[rpmPercent] : 0f) : 0.001f;
                         TorqueCurve[rpmPercent] = initialTorque;
                     }
@@ -1211,14 +1211,14 @@ namespace LongHaulOverhaul.Patches
             // completion.
             if (ConfigManager.Settings.EnableDynamicTorqueCurve && turboTestStartTime >= 0f && !turboTestComplete)
             {
-                float rl = ConfigManager.Settings.RpmCapOffsetMultiplier * 100f;
+                float rpmLimitPercent = ConfigManager.Settings.RpmCapOffsetMultiplier * 100f;
                 if (ConfigManager.Settings.EnableDebugLogging)
                     DebugLogManager.WriteLog($"[AutoShiftPatch] RPM%: {rpmPercent:F2}, Torque: {actualTorqueOutput:F2}", "Debug");
 
                 // Writes every whole-percent key within half a percent either side; at 62.3
                 // percent, keys 61 to 63 are updated, capped at the RPM limit.
                 int startTorqueKey = Mathf.Max(0, Mathf.FloorToInt(rpmPercent - 0.5f));
-                int endTorqueKey = Mathf.Min((int)rl, Mathf.CeilToInt(rpmPercent + 0.5f));
+                int endTorqueKey = Mathf.Min((int)rpmLimitPercent, Mathf.CeilToInt(rpmPercent + 0.5f));
 
                 for (int key = startTorqueKey; key <= endTorqueKey; key++)
                 {

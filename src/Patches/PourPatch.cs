@@ -59,12 +59,12 @@ namespace LongHaulOverhaul.Patches
                 {
                     float percent = C2.GetPercent(fluid.type);
                     float neededValue = valueMultiplied * percent;
-                    float containerCapacity = fluid.amount;
+                    float availableAmount = fluid.amount;
                     // Each type's share is its percent of the boosted amount, capped at how much
                     // of that type the source holds.
-                    float poursfrom2To1 = Mathf.Min(neededValue, containerCapacity);
+                    float pourAmount = Mathf.Min(neededValue, availableAmount);
 
-                    float receivedValue = __instance.ChangeOne(poursfrom2To1, fluid.type);
+                    float receivedValue = __instance.ChangeOne(pourAmount, fluid.type);
                     // The source loses only what the target reports it accepted, so a nearly full
                     // target leaves the rest in the source.
                     C2.ChangeOne(-receivedValue, fluid.type);
