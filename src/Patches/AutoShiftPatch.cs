@@ -338,10 +338,10 @@ namespace LongHaulOverhaul.Patches
                 if (settingsscript.s.S.BForceManual) return true;
                 if (!ConfigManager.Settings.EnableAutoShiftFix || !__instance.IsAutoShift()) return true;
 
-                enginescript Engine = EngineRef.Invoke(__instance);
+                enginescript engine = EngineRef.Invoke(__instance);
                 // With no engine the original runs; the first frame logs at debug level and later
                 // frames warn until an engine appears.
-                if (Engine == null)
+                if (engine == null)
                 {
                     if (frameDelayCounter < 1)
                     {
@@ -384,7 +384,7 @@ namespace LongHaulOverhaul.Patches
                     IIgnition = IIgnitionRef.Invoke(__instance),
                     IIgnitionDown = IIgnitionDownRef.Invoke(__instance),
                     Gear = logicalGear,
-                    EngineRunning = RunningRef.Invoke(Engine),
+                    EngineRunning = RunningRef.Invoke(engine),
                     Rigidbody = __instance.GetComponent<Rigidbody>(),
                     Transform = __instance.transform
                 };
@@ -404,7 +404,7 @@ namespace LongHaulOverhaul.Patches
 
                 // For a kickstart engine spinning above shutdown speed with the ignition held, the
                 // clutch input is set to 0.
-                if (Engine.kickstart && !data.EngineRunning && Engine.wrpm > Engine.shutdownRpm && data.IIgnition)
+                if (engine.kickstart && !data.EngineRunning && engine.wrpm > engine.shutdownRpm && data.IIgnition)
                 {
                     IClutchRef.Invoke(__instance) = 0f;
                 }
@@ -544,11 +544,11 @@ namespace LongHaulOverhaul.Patches
                         switch (ConfigManager.Settings.AutoShiftMode)
                         {
                             case "RPM Target":
-                                HandleRPMTarget(__instance, Engine, data.Gear, directionalSpeed);
+                                HandleRPMTarget(__instance, engine, data.Gear, directionalSpeed);
                                 break;
                             case "Max Wheel Torque":
                             default:
-                                HandleMaxWheelTorque(__instance, Engine, data.Gear, directionalSpeed);
+                                HandleMaxWheelTorque(__instance, engine, data.Gear, directionalSpeed);
                                 break;
                         }
                     }
@@ -610,14 +610,14 @@ namespace LongHaulOverhaul.Patches
                     return;
                 }
 
-                enginescript Engine = EngineRef.Invoke(__instance);
-                if (Engine == null)
+                enginescript engine = EngineRef.Invoke(__instance);
+                if (engine == null)
                 {
                     ResetTorqueData();
                     return;
                 }
 
-                bool engineRunning = RunningRef.Invoke(Engine);
+                bool engineRunning = RunningRef.Invoke(engine);
 
                 // Rebuild only on a car change or a stopped-to-running edge, so the learned curve
                 // survives from frame to frame otherwise.
@@ -625,8 +625,8 @@ namespace LongHaulOverhaul.Patches
                 {
                     ResetTorqueData();
 
-                    float engineMaxRpm = Engine.maxRpm;
-                    AnimationCurve engineCurve = Engine.torqueCurve;
+                    float engineMaxRpm = engine.maxRpm;
+                    AnimationCurve engineCurve = engine.torqueCurve;
 
                     // Samples the engine curve at each whole percent of maxRpm: with maxRpm 2400,
                     // key 50 holds the torque at 1200 rpm.
@@ -872,14 +872,14 @@ namespace LongHaulOverhaul.Patches
         /// per engine. The curve is sampled at 200 even steps from shutdownRpm to maxRpm; with 600
         /// and 2590 the step is 10 rpm.
         /// </summary>
-        private static (float PeakRPM, float ClutchStartRPM, float ClutchEndRPM) CalculateTorqueBasedClutchRange(enginescript Engine)
+        private static (float PeakRPM, float ClutchStartRPM, float ClutchEndRPM) CalculateTorqueBasedClutchRange(enginescript engine)
         {
-            if (torqueBasedClutchRanges.TryGetValue(Engine, out var cachedRange))
+            if (torqueBasedClutchRanges.TryGetValue(engine, out var cachedRange))
                 return cachedRange;
 
-            float engineMaxRpm = Engine.maxRpm;
-            AnimationCurve engineCurve = Engine.torqueCurve;
-            float shutdownRpm = Engine.shutdownRpm;
+            float engineMaxRpm = engine.maxRpm;
+            AnimationCurve engineCurve = engine.torqueCurve;
+            float shutdownRpm = engine.shutdownRpm;
 
             float rpmStep = (engineMaxRpm - shutdownRpm) / 199f;
 
@@ -935,7 +935,7 @@ namespace LongHaulOverhaul.Patches
                 clutchEndRPM = Mathf.Min(midRPM + 50f, engineMaxRpm);
             }
 
-            torqueBasedClutchRanges[Engine] = (peakRPM, clutchStartRPM, clutchEndRPM);
+            torqueBasedClutchRanges[engine] = (peakRPM, clutchStartRPM, clutchEndRPM);
             return (peakRPM, clutchStartRPM, clutchEndRPM);
         }
 
@@ -1127,7 +1127,7 @@ namespace LongHaulOverhaul.Patches
         /// half second unless rapid shifting. It then applies a margin against small gains and
         /// clamps the result to the direction of travel.
         /// </summary>
-        private static void HandleMaxWheelTorque(carscript __instance, enginescript Engine, int currentLogicalGear, float directionalSpeed)
+        private static void HandleMaxWheelTorque(carscript __instance, enginescript engine, int currentLogicalGear, float directionalSpeed)
         {
             // A car without forward or reverse gears stays in neutral.
             if (cachedMaxForwardGear == 0 && cachedMaxReverseGear == 0)
@@ -1149,8 +1149,8 @@ namespace LongHaulOverhaul.Patches
             }
             bool canShift = currentTime - lastShiftTime >= shiftDelay;
 
-            float rpm = Engine.rpm;
-            float maxRpm = Engine.maxRpm;
+            float rpm = engine.rpm;
+            float maxRpm = engine.maxRpm;
             float rpmLimit = maxRpm * ConfigManager.Settings.RpmCapOffsetMultiplier;
             float ithrottle = IThrottleRef.Invoke(__instance);
 
@@ -1168,12 +1168,12 @@ namespace LongHaulOverhaul.Patches
                 DebugLogManager.WriteLog($"[AutoShiftPatch] Found {cachedWheels.Length - validWheels.Length} invalid WheelColliders in cachedWheels.", "Debug");
             }
 
-            ApplyHillStartLogic(__instance, Engine, currentLogicalGear, directionalSpeed, ithrottle, rpm, avgWheelRpm);
+            ApplyHillStartLogic(__instance, engine, currentLogicalGear, directionalSpeed, ithrottle, rpm, avgWheelRpm);
 
             // Engine speed as a percentage of maxRpm, the key unit of every torque curve.
             float rpmPercent = (rpm / maxRpm) * 100f;
-            float rawTorqueOutput = OutputRef.Invoke(Engine);
-            float actualTorqueOutput = ActualOutputRef.Invoke(Engine);
+            float rawTorqueOutput = OutputRef.Invoke(engine);
+            float actualTorqueOutput = ActualOutputRef.Invoke(engine);
 
             // With the dynamic curve option on, which records what the test measures, the boost
             // test starts when actual output exceeds raw output by more than 5 percent, and while
@@ -1259,7 +1259,7 @@ namespace LongHaulOverhaul.Patches
             // is then 0.
             float currentWheelRpm = diffRatio != 0 ? (rpm / (currentGearRatio * diffRatio)) : 0f;
             // The current wheel torque is the baseline any candidate must beat.
-            float currentWheelTorque = ActualOutputRef.Invoke(Engine) * diffRatio * Mathf.Abs(currentGearRatio);
+            float currentWheelTorque = ActualOutputRef.Invoke(engine) * diffRatio * Mathf.Abs(currentGearRatio);
 
             int bestGear = currentLogicalGear;
             float bestWheelTorque = currentWheelTorque;
@@ -1345,7 +1345,7 @@ namespace LongHaulOverhaul.Patches
                         // otherwise the engine's own CalcTorque.
                         float gearTorque = ConfigManager.Settings.EnableDynamicTorqueCurve && NormalizedTorqueCurve.Count > 0
                             ? InterpolateTorque(gearRpmPercent)
-                            : Engine.CalcTorque(Mathf.Abs(estimatedEngineRpm));
+                            : engine.CalcTorque(Mathf.Abs(estimatedEngineRpm));
 
                         // Estimates below 2 are left out of both the choice and the diagnostics.
                         if (!(gearTorque < 2f))
@@ -1434,7 +1434,7 @@ namespace LongHaulOverhaul.Patches
         /// gear at a time, after the hill-start clutch step. With maxRpm 2500, a target of 70 and a
         /// tolerance of 10, the target is 1750, the tolerance 250 and the band 1500 to 2000.
         /// </summary>
-        private static void HandleRPMTarget(carscript __instance, enginescript Engine, int currentLogicalGear, float directionalSpeed)
+        private static void HandleRPMTarget(carscript __instance, enginescript engine, int currentLogicalGear, float directionalSpeed)
         {
             int physicalGear = GearRef.Invoke(__instance);
             int logicalGearNow = GetLogicalGear(__instance);
@@ -1451,7 +1451,7 @@ namespace LongHaulOverhaul.Patches
                 return;
             }
 
-            float rpm = Engine.rpm;
+            float rpm = engine.rpm;
             float ithrottle = IThrottleRef.Invoke(__instance);
 
             if (cachedWheels == null)
@@ -1466,10 +1466,10 @@ namespace LongHaulOverhaul.Patches
                 DebugLogManager.WriteLog($"[AutoShiftPatch] Found {cachedWheels.Length - validWheels.Length} invalid WheelColliders in cachedWheels (RPMTarget).", "Debug");
             }
 
-            ApplyHillStartLogic(__instance, Engine, currentLogicalGear, directionalSpeed, ithrottle, rpm, avgWheelRpm);
+            ApplyHillStartLogic(__instance, engine, currentLogicalGear, directionalSpeed, ithrottle, rpm, avgWheelRpm);
             UpdateGearData(__instance);
             int maxForwardGear = cachedMaxForwardGear;
-            float maxRpm = Engine.maxRpm;
+            float maxRpm = engine.maxRpm;
             float targetRpmActual = maxRpm * (ConfigManager.Settings.RpmTargetPercentage / 100f);
             float tolerance = maxRpm * (ConfigManager.Settings.RpmTargetTolerance / 100f);
             float lowerBound = targetRpmActual - tolerance;
