@@ -535,7 +535,7 @@ namespace LongHaulOverhaul.GeneralManagers
 
             bool isFocused = GUI.GetNameOfFocusedControl() == controlName;
             // True on both mouse-up and mouse-down events.
-            bool isMouseUp = Event.current.type == EventType.MouseUp || Event.current.type == EventType.MouseDown;
+            bool isMouseUpOrDown = Event.current.type == EventType.MouseUp || Event.current.type == EventType.MouseDown;
 
             // The focus state from the previous call is stored as a string in textBoxInputs.
             // Comparing it with the current focus detects the call where the box has just lost
@@ -562,7 +562,7 @@ namespace LongHaulOverhaul.GeneralManagers
             // On the first call after the box loses focus, the cached text is committed.
             if (wasFocused && !isFocused)
             {
-                if (float.TryParse(inputValue, out float temp))
+                if (float.TryParse(inputValue, out float typedValue))
                 {
                     // Leading zeros are stripped, and a bare fraction gets one zero back: "007.5"
                     // becomes "7.5" and "00.5" becomes "0.5". For "0", the result is empty and
@@ -571,11 +571,11 @@ namespace LongHaulOverhaul.GeneralManagers
                     if (sanitized.StartsWith(".")) sanitized = "0" + sanitized;
                     if (float.TryParse(sanitized, out float leadingZeroValue))
                     {
-                        temp = leadingZeroValue;
+                        typedValue = leadingZeroValue;
                     }
                     // The value is clamped to the attribute's range. With Min 0 and Max 2, typing
                     // "5" commits 2 and shows "2.00".
-                    sliderValue = Mathf.Clamp(temp, minValue, maxValue);
+                    sliderValue = Mathf.Clamp(typedValue, minValue, maxValue);
                     textBoxInputs[label] = sliderValue.ToString("F2");
                     field.SetValue(ConfigManager.Settings, sliderValue);
                 }
@@ -590,7 +590,7 @@ namespace LongHaulOverhaul.GeneralManagers
 
             // On any mouse down or up event during this call, the slider position becomes the new
             // value and overwrites the text box, whether or not the click was on this slider.
-            if (isMouseUp)
+            if (isMouseUpOrDown)
             {
                 sliderValue = newSliderValue;
                 inputValue = sliderValue.ToString("F2");
@@ -611,15 +611,15 @@ namespace LongHaulOverhaul.GeneralManagers
             // the next call run the blur commit again, this time on text that is already clamped.
             if (isFocused && Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Return)
             {
-                if (float.TryParse(newInputValue, out float temp))
+                if (float.TryParse(newInputValue, out float typedValue))
                 {
                     string sanitized = newInputValue.TrimStart('0');
                     if (sanitized.StartsWith(".")) sanitized = "0" + sanitized;
                     if (float.TryParse(sanitized, out float leadingZeroValue))
                     {
-                        temp = leadingZeroValue;
+                        typedValue = leadingZeroValue;
                     }
-                    sliderValue = Mathf.Clamp(temp, minValue, maxValue);
+                    sliderValue = Mathf.Clamp(typedValue, minValue, maxValue);
                     textBoxInputs[label] = sliderValue.ToString("F2");
                     field.SetValue(ConfigManager.Settings, sliderValue);
                 }
@@ -641,7 +641,7 @@ namespace LongHaulOverhaul.GeneralManagers
                 int cursorPos = editor.cursorIndex;
 
                 string filtered = "";
-                int digitsBeforeCursor = 0;
+                int removedBeforeCursor = 0;
                 // The text is written and parsed with the current culture's separator, which may
                 // be a comma.
                 char separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
@@ -669,12 +669,12 @@ namespace LongHaulOverhaul.GeneralManagers
                         bool isValidChar = i < filtered.Length && newInputValue[i] == filtered[i];
                         if (!isValidChar)
                         {
-                            if (i < cursorPos) digitsBeforeCursor++;
+                            if (i < cursorPos) removedBeforeCursor++;
                         }
                     }
 
                     newInputValue = filtered;
-                    editor.cursorIndex = Mathf.Max(0, cursorPos - digitsBeforeCursor);
+                    editor.cursorIndex = Mathf.Max(0, cursorPos - removedBeforeCursor);
                     editor.selectIndex = editor.cursorIndex;
                 }
 
