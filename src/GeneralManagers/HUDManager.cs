@@ -53,7 +53,7 @@ namespace LongHaulOverhaul.GeneralManagers
         /// Exponentially smoothed frame time in seconds, fed by Update and inverted by RenderFPS
         /// for the smoothed FPS figure; it starts at zero.
         /// </summary>
-        private float deltaTime;
+        private float smoothedDeltaTime;
         private Texture2D backgroundTexture;
         private TractionControl tractionControl;
         private SwayReduction swayReduction;
@@ -210,7 +210,7 @@ namespace LongHaulOverhaul.GeneralManagers
             // Moves the average a tenth of the way toward the latest frame time. For example, a
             // stored 0.020 s and a new 0.010 s give 0.020 + (0.010 - 0.020) * 0.1 = 0.019 s, about
             // 52.6 FPS. Unscaled time keeps the figure independent of Time.timeScale.
-            deltaTime += (Time.unscaledDeltaTime - deltaTime) * 0.1f;
+            smoothedDeltaTime += (Time.unscaledDeltaTime - smoothedDeltaTime) * 0.1f;
             // The raw reading goes into the history used for the max, min, average and 1% figures;
             // only the smoothed value feeds Smoothed FPS.
             float currentFps = 1.0f / Time.unscaledDeltaTime;
@@ -487,7 +487,7 @@ namespace LongHaulOverhaul.GeneralManagers
                 {
                     consecutiveErrors = 0;
                     // Uses the smoothed frame time rather than the list.
-                    float smoothedFps = 1.0f / deltaTime;
+                    float smoothedFps = 1.0f / smoothedDeltaTime;
                     float maxFps = fpsValues.Max();
                     float minFps = fpsValues.Min();
                     float avgFps = fpsValues.Average();
@@ -954,7 +954,7 @@ namespace LongHaulOverhaul.GeneralManagers
                 var mainScript = mainscript.M;
                 // Takes the logical gear from AutoShiftPatch.GetLogicalGear for the player's car,
                 // or 0 when there is no car.
-                int logicalGear = mainScript?.player?.Car != null ? AutoShiftPatch.GetLogicalGear(mainScript.player.Car) : 0; // Pass carscript
+                int logicalGear = mainScript?.player?.Car != null ? AutoShiftPatch.GetLogicalGear(mainScript.player.Car) : 0;
                 // Negative gears become R plus the magnitude, and zero becomes N; for example, -2
                 // gives R2 and 3 gives 3.
                 string logicalGearText = logicalGear < 0 ? $"R{Mathf.Abs(logicalGear)}" : logicalGear == 0 ? "N" : logicalGear.ToString();
@@ -976,17 +976,16 @@ namespace LongHaulOverhaul.GeneralManagers
                     int gearIndex = gear.Key;
                     if (gearIndex >= 1)
                     {
-                        int logicalGearIndex = gearIndex; // Positive gears from 1
                         float rpm = gear.Value.Rpm;
                         float torque = gear.Value.Torque;
                         // Gear 1 uses index 0, red. The Min clamp keeps high gears inside the
                         // 12-entry table.
-                        Color gearColor = GearColors[Mathf.Min(logicalGearIndex - 1, GearColors.Length - 1)];
+                        Color gearColor = GearColors[Mathf.Min(gearIndex - 1, GearColors.Length - 1)];
                         // With word wrap off and ExpandWidth(false), each gear line stays on one
                         // line at its natural width.
                         GUIStyle gearLabelStyle = new GUIStyle(labelStyle) { normal = { textColor = gearColor }, wordWrap = false };
                         GUILayout.BeginHorizontal();
-                        GUILayout.Label($"Gear {logicalGearIndex}: RPM {rpm:F2}, Torque {torque:F2} Nm", gearLabelStyle, GUILayout.ExpandWidth(false));
+                        GUILayout.Label($"Gear {gearIndex}: RPM {rpm:F2}, Torque {torque:F2} Nm", gearLabelStyle, GUILayout.ExpandWidth(false));
                         GUILayout.EndHorizontal();
                     }
                 }
@@ -1073,13 +1072,13 @@ namespace LongHaulOverhaul.GeneralManagers
                     }
 
                     float maxRpm = AutoShiftPatch.TorqueCurve.Keys.Max();
-                    int n = 10;
+                    int maxTicks = 10;
                     // Tick spacing is a tenth of the largest key but never below 20. For a largest
                     // key of 100, the spacing is 20 and the count min(10, 100/20 + 1) = 6 gives
                     // ticks from 0 to 100; for 3000, the spacing is 300 and ten ticks cover 0 to
                     // 2700.
-                    float dynamicInterval = Mathf.Max(20f, maxRpm / n);
-                    for (int i = 0; i < Mathf.Min(n, Mathf.FloorToInt(maxRpm / dynamicInterval) + 1); i++)
+                    float dynamicInterval = Mathf.Max(20f, maxRpm / maxTicks);
+                    for (int i = 0; i < Mathf.Min(maxTicks, Mathf.FloorToInt(maxRpm / dynamicInterval) + 1); i++)
                     {
                         float xValue = i * dynamicInterval;
                         if (xValue > maxRpm) break;
@@ -1133,11 +1132,10 @@ namespace LongHaulOverhaul.GeneralManagers
                         int gearIndex = gear.Key;
                         if (gearIndex >= 1)
                         {
-                            int logicalGear = gearIndex; // Positive gears from 1
                             float normalizedGearRpm = (gear.Value.Rpm / AutoShiftDiagnosticsData.EngineMaxRpm) * 100f;
                             if (normalizedGearRpm >= 0 && normalizedGearRpm <= sortedCurveRaw.Last().Key)
                             {
-                                GUI.color = GearColors[Mathf.Min(logicalGear - 1, GearColors.Length - 1)];
+                                GUI.color = GearColors[Mathf.Min(gearIndex - 1, GearColors.Length - 1)];
                                 GUI.DrawTexture(new Rect(innerRect.x + (normalizedGearRpm / sortedCurveRaw.Last().Key) * graphWidth - 1, innerRect.y, 2, graphHeight), Texture2D.whiteTexture);
                             }
                         }
@@ -1179,9 +1177,9 @@ namespace LongHaulOverhaul.GeneralManagers
                     }
 
                     float maxNormalizedRpm = AutoShiftPatch.NormalizedTorqueCurve.Keys.Max();
-                    int n = 10;
-                    float dynamicIntervalNormalized = Mathf.Max(20f, maxNormalizedRpm / n);
-                    for (int i = 0; i < Mathf.Min(n, Mathf.FloorToInt(maxNormalizedRpm / dynamicIntervalNormalized) + 1); i++)
+                    int maxTicks = 10;
+                    float dynamicIntervalNormalized = Mathf.Max(20f, maxNormalizedRpm / maxTicks);
+                    for (int i = 0; i < Mathf.Min(maxTicks, Mathf.FloorToInt(maxNormalizedRpm / dynamicIntervalNormalized) + 1); i++)
                     {
                         float xValue = i * dynamicIntervalNormalized;
                         if (xValue > maxNormalizedRpm) break;
@@ -1222,11 +1220,10 @@ namespace LongHaulOverhaul.GeneralManagers
                         int gearIndex = gear.Key;
                         if (gearIndex >= 1)
                         {
-                            int logicalGear = gearIndex; // Positive gears from 1
                             float normalizedGearRpm = (gear.Value.Rpm / AutoShiftDiagnosticsData.EngineMaxRpm) * 100f;
                             if (normalizedGearRpm >= 0 && normalizedGearRpm <= sortedCurveNormalized.Last().Key)
                             {
-                                GUI.color = GearColors[Mathf.Min(logicalGear - 1, GearColors.Length - 1)];
+                                GUI.color = GearColors[Mathf.Min(gearIndex - 1, GearColors.Length - 1)];
                                 GUI.DrawTexture(new Rect(innerRect.x + (normalizedGearRpm / sortedCurveNormalized.Last().Key) * graphWidth - 1, innerRect.y, 2, graphHeight), Texture2D.whiteTexture);
                             }
                         }
