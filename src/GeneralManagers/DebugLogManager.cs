@@ -32,7 +32,7 @@ namespace LongHaulOverhaul.GeneralManagers
         /// Written as the last entry by MarkShutdownNormal; at startup, its presence anywhere in
         /// latest.log means the previous session ended cleanly, and its absence means a crash.
         /// </summary>
-        private static string latestFileMarker = "END_OF_LOG_SESSION";
+        private static string sessionEndMarker = "END_OF_LOG_SESSION";
         /// <summary>
         /// 5 × 1024 × 1024 = 5,242,880 bytes; checked only before direct writes, so a file can pass
         /// it by one entry, and cache flushes never trigger rotation.
@@ -230,7 +230,7 @@ namespace LongHaulOverhaul.GeneralManagers
                 if (File.Exists(latestLogPath))
                 {
                     string[] lines = File.ReadAllLines(latestLogPath);
-                    bool cleanShutdownMarkerFound = lines.Any(line => line.Contains(latestFileMarker));
+                    bool cleanShutdownMarkerFound = lines.Any(line => line.Contains(sessionEndMarker));
 
                     if (!cleanShutdownMarkerFound)
                     {
@@ -437,7 +437,7 @@ namespace LongHaulOverhaul.GeneralManagers
                     EnsureLogFileExists();
                     // The marker is written before merging, so if the merge below fails and latest.log
                     // stays behind, the next start still treats the session as a clean shutdown.
-                    File.AppendAllText(latestLogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | Info       | {latestFileMarker}{Environment.NewLine}");
+                    File.AppendAllText(latestLogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | Info       | {sessionEndMarker}{Environment.NewLine}");
 
                     // Merge session logs, save to error or previous
                     MergeAndSaveLogs();

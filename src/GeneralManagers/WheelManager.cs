@@ -46,7 +46,7 @@ namespace LongHaulOverhaul.GeneralManagers
         /// Awake, overwritten by AddTrailerWheels, and read as the base position whenever heights
         /// are recomputed, so x and z always return to their captured values.
         /// </summary>
-        private Dictionary<Transform, Vector3> initialLocalPositions = new Dictionary<Transform, Vector3>(); // Stores initial local positions relative to trailer transform
+        private Dictionary<Transform, Vector3> initialLocalPositions = new Dictionary<Transform, Vector3>(); // Stores initial local positions relative to parent transform
         /// <summary>
         /// Shares its keys with trailerWheelData: both are created and cleared together, and
         /// FixedUpdate indexes this dictionary with every key of the other, so adding a key to one
@@ -344,7 +344,6 @@ namespace LongHaulOverhaul.GeneralManagers
 
                 Transform wheelTransform = wheel.T;
                 WheelCollider wheelCollider = wheel.W;
-                wheelgraphicsscript wheelGraphics = wheel;
 
                 // Set initial position
                 Vector3 initialLocalPosition = wheelTransform.parent.InverseTransformPoint(wheelTransform.position);
@@ -461,7 +460,7 @@ namespace LongHaulOverhaul.GeneralManagers
                     wheelTransform = wheelTransform,
                     rb = rb,
                     wheelCollider = wheelCollider,
-                    wheelGraphics = wheelGraphics,
+                    wheelGraphics = wheel,
                     lastSpinAngle = 0f,
                     trailerTransform = trailerTransform,
                     trailerRb = trailerRb,
